@@ -1,0 +1,1491 @@
+using System;
+using System.ComponentModel;
+using System.Collections.Generic;
+using System.IO;
+using System.Diagnostics;
+using System.Globalization;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Management;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Input;
+using System.Runtime.Versioning;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+using System.Windows.Forms;
+using System.Windows.Forms.Integration;
+using System.Xml;
+using TextBox = System.Windows.Controls.TextBox;
+
+using utils;
+using Ookii.Dialogs.Wpf;
+
+using scan;
+using plugin;
+using protection;
+using v3d;
+using Shape;
+using Win;
+
+namespace IXMELIX
+{
+	internal partial class MainClass : IDisposable
+	{
+		#region private class / delegate
+		protected enum CalibStatus
+		{
+			Idle,
+			StartCalib,
+			WaitBeforeCamCalib,
+			CamCalib,
+			CamCalibDone,
+			WaitBeforeProjCalib,
+			ProjCalib,
+			ProjCalibDone,
+			Cancel,
+			AllDone,
+		};
+		protected enum ScanStatus
+		{
+			Idle,
+			Start,
+			StartScanning,
+			StartScanning2,
+			StartScanning3,
+			Scanning,
+			ScanningDone,
+			StartTurntable,
+			AddToListAndAlignYAngle,
+			AddToList,
+			Aligning,
+			RotatingTurntable,
+			TurntableDone,
+			AllDone,
+			Cancel,
+		};
+		protected enum AddFlatPlateViewStatus
+		{
+			Idle,
+			Start,
+			WaitBeforeCapture,
+			Capture,
+			Cancel,
+			AllDone,
+		};
+		/// <summary>
+		/// Holds three independent status fields. All start Idle, with zero wait time, zero turns
+		/// left and an empty mesh ID list.
+		/// </summary>
+		protected class StateMachine
+		{
+			public StateMachine()
+			{
+				eba = AddFlatPlateViewStatus.Idle;
+				eay = CalibStatus.Idle;
+				eaz = ScanStatus.Idle;
+				ebb = 0L;
+				ebc = new System.Diagnostics.Stopwatch();
+				ebd = 0;
+				ebe = new System.Collections.Generic.List<int>();
+			}
+
+			public CalibStatus CurrentCalibStatus
+			{
+				get
+				{
+					return eay;
+				}
+				set
+				{
+					eay = value;
+				}
+			}
+
+			public ScanStatus CurrentScanStatus
+			{
+				get
+				{
+					return eaz;
+				}
+				set
+				{
+					eaz = value;
+				}
+			}
+
+			public AddFlatPlateViewStatus CurrentAddFlatPlateViewStatus
+			{
+				get
+				{
+					return eba;
+				}
+				set
+				{
+					eba = value;
+				}
+			}
+			public long WaitTime
+			{
+				get
+				{
+					return ebb;
+				}
+				set
+				{
+					ebb = value;
+				}
+			}
+
+			public System.Diagnostics.Stopwatch Timer
+			{
+				get
+				{
+					return ebc;
+				}
+				set
+				{
+					ebc = value;
+				}
+			}
+
+			public int NumTurnsToGo
+			{
+				get
+				{
+					return ebd;
+				}
+				set
+				{
+					ebd = value;
+				}
+			}
+
+			public List<int> SequenceMeshIDs
+			{
+				get
+				{
+					return ebe;
+				}
+				set
+				{
+					ebe = value;
+				}
+
+			}
+
+			private CalibStatus eay;
+			private ScanStatus eaz;
+			private AddFlatPlateViewStatus eba;
+			private long ebb;
+			private System.Diagnostics.Stopwatch ebc;
+			private int ebd;
+			private List<int> ebe;
+		};
+
+		protected class TakeScreenshotGUI
+		{
+			public String Filename
+			{
+				get
+				{
+					return ebf;
+				}
+				set
+				{
+					ebf = value;
+				}
+			}
+			public System.Drawing.Rectangle Roi
+			{
+				get
+				{
+					return ebg;
+				}
+				set
+				{
+					ebg = value;
+				}
+			}
+			public double WaitTime
+			{
+				get
+				{
+					return ebh;
+				}
+				set
+				{
+					ebh = value;
+				}
+			}
+			public bool IsAutoClose
+			{
+				get
+				{
+                    return ebi;
+				}
+				set
+				{
+                    ebi = value;
+				}
+			}
+			public static TakeScreenshotGUI New(String parameterString)
+			{
+				// The expected format is "file;x;y;width;height[;waitSeconds]". Empty entries are
+				// removed, so ";;" does not keep an empty field and later fields move left. Fewer
+				// than five fields returns null.
+				String[] paramStrings;
+				char[] delimiters = new char[] { ';' };
+				TakeScreenshotGUI ret;
+				paramStrings = parameterString.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
+				if (paramStrings.Length < 5) return null;
+				ret = new TakeScreenshotGUI();
+                ret.ebf = paramStrings[0];
+				int x = 0;
+				int y = 0;
+				int sx = 0;
+				int sy = 0;
+				// A number that fails to parse leaves 0, because TryParse sets its out value to 0
+				// on failure.
+				if (paramStrings.Length >= 2) Int32.TryParse(paramStrings[1], out x);
+				if (paramStrings.Length >= 3) Int32.TryParse(paramStrings[2], out y);
+				if (paramStrings.Length >= 4) Int32.TryParse(paramStrings[3], out sx);
+				if (paramStrings.Length >= 5) Int32.TryParse(paramStrings[4], out sy);
+                ret.ebg = new System.Drawing.Rectangle(x, y, sx, sy);
+				double lt = 5;
+				// The default of 5 survives only when there is no sixth field. A sixth field that
+				// fails to parse sets the wait time to 0. The value is parsed with the current
+				// culture.
+				if (paramStrings.Length >= 6) Double.TryParse(paramStrings[5], out lt);
+                ret.ebh = lt;
+                ret.ebi = true;
+				return ret;
+			}
+            private String ebf;
+            private System.Drawing.Rectangle ebg;
+            private double ebh;
+            private bool ebi;
+		};
+
+		public class ExpectedProduct
+		{
+			public String Name3
+			{
+				get
+				{
+					return ebj;
+				}
+				set
+				{
+					ebj = value;
+				}
+			}
+			public String Version1
+			{
+				get
+				{
+					return ebk;
+				}
+				set
+				{
+					ebk = value;
+				}
+			}
+			public String RegID_salt
+			{
+				get
+				{
+					return ebl;
+				}
+				set
+				{
+					ebl = value;
+				}
+			}
+			public String LicenseFilename
+			{
+				get
+				{
+					return ebm;
+				}
+				set
+				{
+					ebm = value;
+				}
+			}
+
+			/// <summary>
+			/// Fills all four fields with fixed values for the D5P product.
+			/// </summary>
+			public void SetD5P()
+			{
+				ebj = "D5P";
+				ebk = "0";
+				ebl = "REGID_SALT_PLACEHOLDER";
+				ebm = "IXMELIX5_license.lic";
+			}
+            private String ebj;
+            private String ebk;
+            private String ebl;
+            private String ebm;
+		};
+
+		delegate void CloseDelegate();
+
+		#endregion
+
+		#region C# constructor
+		/// <summary>
+		/// The state machine is readonly, so it can be created only here.
+		/// </summary>
+		public unsafe MainClass()
+		{
+			// initialize members
+			m_v3dViewCreated = false;
+			m_turntable = null;
+
+			// create state machines
+			m_stateMachine = new StateMachine();
+
+
+			m_keepRunning = true;
+		}
+		#endregion
+
+		#region private methods
+		private void AddHardwareProfileEntry(String title, String product, bool camPropertiesLocked)
+		{
+			XmlDocument xd = m_settings.GetXmlDocument();
+			XmlElement newProfile = xd.CreateElement("Profile");
+
+			XmlAttribute title_attribute = xd.CreateAttribute("title");
+			title_attribute.Value = title;
+			newProfile.Attributes.Append(title_attribute);
+
+			XmlAttribute product_attribute = xd.CreateAttribute("product");
+			product_attribute.Value = product;
+			newProfile.Attributes.Append(product_attribute);
+
+			XmlAttribute camPropertiesLocked_attribute = xd.CreateAttribute("camPropertiesLocked");
+			camPropertiesLocked_attribute.Value = camPropertiesLocked.ToString();
+			newProfile.Attributes.Append(camPropertiesLocked_attribute);
+
+			XmlNode profilesNode = xd.SelectSingleNode("/Settings/HardwareSetupProfiles");
+			// A profile is appended only if none with the same title exists. Otherwise the new
+			// element is dropped and the existing one is left unchanged.
+			if (profilesNode.SelectNodes("Profile[@title='" + title + "']").Count == 0)
+			{
+				profilesNode.AppendChild(newProfile);
+			}
+		}
+
+		private void ReadLicenseFile(	String licensePath,
+										String regId )
+		{
+			try
+			{
+                String[] licenseKeys = new String[]{
+                    
+                    "YUD4P00123C5EE1F77C1BEE6F9280B3053480196413FEADB1F191CFD31C9F05B0B",
+                    "YCD4P007A88BED3EFAD4F6BD24E73ED9E521DF423986AD3398B6998D542558025C",
+                    "YCD4P007448C20E1AECCB63F2DA75E1BB6E5AD5883E462A74F38E2A3BEDED67E59",
+                    "YCD4P007C171A08BBE0E49A2DB616A5E18ED1B760070FA01B49485A817428C75B6",
+                    "YCD4P0074719F3512BEDD4D13C70C5C0EAF76C4E27D74382F2864EA9B1BD57D202"
+                    };
+
+                // Reg.IDs in this list are rejected before the license file is read. The thrown
+                // message ends up as the license status text through the catch block below.
+                if( Array.IndexOf(licenseKeys, regId) >= 0)
+                {
+                    throw new Exception("License Error B");
+                }
+
+				m_lfd = LicensedFunctionsWrapper.ReadLicenseFile(
+					regId, licensePath, AppDomain.CurrentDomain.BaseDirectory + "puk.dat");
+				if (m_lfd.isOk)
+				{
+					double licVer_ = (double)LicensedFunctionsWrapper.ExecuteFunction(
+						m_lfd,
+						"LicensedFunctions",
+						"LicenseInfo",
+						"GetLicenseVersion",
+						true,
+						null);
+					double licVer = licVer_;
+					Console.WriteLine("Found valid license file. License version " + licVer.ToString(System.Globalization.CultureInfo.InvariantCulture));
+
+					// A valid file with a license version below 4.1 is marked not OK. SaveProject
+					// and SaveProjectAs check isOk, so saving is refused in that case.
+					if (licVer >= 4.1)
+					{
+						m_settingCanSave.Value = true;
+						m_lfd.licenseStatusString = "_l10n_License_Status_OK_n01l_";
+					} else
+					{
+						m_lfd.licenseStatusString = "_l10n_License_Status_UpdateNeeded_n01l_";
+						m_lfd.isOk = false;
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+                Console.WriteLine("License error: " + ex.Message);
+                m_lfd.licenseStatusString = ex.Message;
+			}
+		}
+
+		/// <summary>
+		/// The creation handler is attached before InitializeComponent and hosting, so it is
+		/// already in place when the client window is created.
+		/// </summary>
+		private void OnLoaded1(object sender, RoutedEventArgs e)
+		{
+			WindowsFormsHost v3dViewHost = (WindowsFormsHost)m_mainwnd.FindName("V3dViewHost");
+			m_v3dView = new V3dView(false);
+			m_v3dView.ClientWndCreated += new ClientWndCreatedHandler(OnClientWndCreated);
+			m_v3dView.InitializeComponent();
+			v3dViewHost.Child = m_v3dView;
+		}
+
+		/// <summary>
+		/// Activation events are forwarded to the 3D view only after its client window exists.
+		/// </summary>
+		private void OnClientWndCreated(object sender)
+		{
+			m_v3dViewCreated = true;
+
+			m_mainwnd.Activated += new System.EventHandler(m_v3dView.OnApplicationActivated);
+			m_mainwnd.Deactivated += new System.EventHandler(m_v3dView.OnApplicationDeactivated);
+		}
+
+		unsafe private void OnLoaded2(object sender, RoutedEventArgs e)
+		{
+			System.Windows.Forms.Timer dispatchTimer = new System.Windows.Forms.Timer();
+			SLPatternWindow slPattern = new SLPatternWindow(m_mainwnd, m_notification);
+			m_slPatternWindow = slPattern;
+			CameraUI2 cameraUI2 = new CameraUI2(m_mainwnd, m_settings, m_notification, slPattern, m_sls);
+			m_cameraUI2 = cameraUI2;
+			m_hwSetupUI = new HwSetupUI(m_mainwnd, m_settings, m_notification, cameraUI2, m_slPatternWindow, m_sls, m_hwSetup, m_progressManager, m_sysListener);
+			m_shapeFusionUI = new MeasureUI(m_mainwnd, m_settings, m_progressManager, m_notification, m_v3dView);
+
+			// check this before updating license data to make it non-clickable on elements other than view controls in license trial
+			m_isActive_ScanView.Value = true;
+            m_shapeFusionUI.SetLicenseData(m_lfd);
+
+			StructuredLightUI sUI = new StructuredLightUI(m_mainwnd, m_settings, m_sls, m_hwSetup, m_shapeFusionUI, m_slPatternWindow, m_progressManager, m_notification);
+			m_structuredLightUI = sUI;
+			ScanView scanView = new ScanView(m_mainwnd, m_settings, m_v3dView, sUI, m_notification);
+			m_scanView = scanView;
+			m_cameraUI2.Set3DCameraImageView(scanView.GetCameraImageView());
+
+			m_hwSetupUI.OnLoaded(sender, e);
+
+			m_scanView.ShowLive(sender, null);
+
+			m_structuredLightUI.CalibDone += new CalibDoneEventHandler(OnProjCalibDone);
+			m_structuredLightUI.ScanDone += new ScanDoneEventHandler(OnScanDone);
+
+			// add setting changed handlers
+			m_settings.AddSettingChangedEvent("/Settings/ActiveUIPart//*", new SettingChangedEventHandler(ActiveUIPartChanged), true);
+
+			m_settings.AddSettingChangedEvent("/Settings/Turntable/*[@title='NumberOfScans']", new SettingChangedEventHandler(OnTurntableParamsChanged), true);
+			m_settings.AddSettingChangedEvent("/Settings/Turntable/*[@title='TotalScanAngle']", new SettingChangedEventHandler(OnTurntableParamsChanged), true);
+			m_settings.AddSettingChangedEvent("/Settings/Turntable/*[@title='Tilted']", new SettingChangedEventHandler(OnTurntableTiltedChanged), false);
+			m_settings.AddSettingChangedEvent("/Settings/SetupType/*[@title='TurntableConnected']", new SettingChangedEventHandler(EnableTurntable), true);
+
+			m_settings.AddSettingChangedEvent("/Settings/Scan/*[@title='ScanMode']", new SettingChangedEventHandler(OnScanModeChanged), true);
+
+			m_settings.AddSettingChangedEvent("/Settings/Cameras/*[@title='PreventProcessorIdleState']", new SettingChangedEventHandler(PreventProcessorIdleState_Changed), false);
+
+			m_settings.AddSettingChangedEvent("/Settings/HardwareSetup/*[@title='CurrentProfile']", new SettingChangedEventHandler(OnProfileChosen), true);
+
+			HwSetupUI hwSetupUI = m_hwSetupUI;
+			// A missing hardware setup UI counts as not matching.
+			bool isSprout = hwSetupUI?.IsSprout() ?? false;
+			if (isSprout)
+				LoadSproutDefaultProfile();
+
+			m_scripter = new Scripter(m_mainwnd, m_settings, m_progressManager, m_notification);
+
+			// The interval is (10 + 10·r) minutes converted to milliseconds, with r in [0, 1). So
+			// it falls between 600000 ms and just under 1200000 ms; r = 0.5 gives 15 minutes,
+			// 900000 ms. It is drawn once, so every tick of this timer uses the same interval.
+			dispatchTimer.Interval = System.Convert.ToInt32((10 + 10 * (new System.Random().NextDouble())) * 60 * 1000);
+			dispatchTimer.Tick += new EventHandler(CP_CLV);
+			dispatchTimer.Start();
+			
+			// A project given at startup is loaded only after all UI parts and handlers exist.
+			if (!String.IsNullOrEmpty(m_projectToBeLoaded))
+			{
+				LoadProject(this, null);
+			}
+
+			m_structuredLightUI.ProjectSetupPattern();
+		}
+
+		private void LoadSproutDefaultProfile() {
+			// The default profile is applied only when no user settings file exists, so a profile
+			// the user chose earlier is never overwritten.
+			if(m_mainwnd != null && m_settings != null && !m_settings.UserSettingsFileExists()) {
+				m_settings.GetAttributeSetting("/Settings/HardwareSetup/*[@title='CurrentProfile']").Value = "Sprout by IXVEVO";
+			}			
+		}
+
+		private void OnLoadedAlreadyRunning(object sender, RoutedEventArgs e)
+		{
+			m_hwSetupUI.OnTimer();	// call to update known cameras
+		}
+
+		/// <summary>
+		/// The window state is stored as its integer enum value.
+		/// </summary>
+		private void OnWindowStateChanged(object sender, System.EventArgs e)
+		{
+			m_settingWindowState.Value = (int)m_mainwnd.WindowState;
+		}
+
+		/// <summary>
+		/// Stops the timer and clears m_keepRunning; the loop that reads the flag does the actual
+		/// shutdown.
+		/// </summary>
+		private void CloseIXMELIX(object sender, ExecutedRoutedEventArgs e)
+		{
+			m_dispatcherTimer.Stop();
+			m_keepRunning = false;
+		}
+
+		private void ShowMenus(object sender, ExecutedRoutedEventArgs e)
+		{
+			m_settingLeftSidebarVisible.Value = true;
+			m_settingRightSidebarVisible.Value = true;
+			m_settingTopMenuVisible.Value = true;
+			m_settingToolbarVisible.Value = true;
+		}
+
+		private void HideMenus(object sender, ExecutedRoutedEventArgs e)
+		{
+			m_settingLeftSidebarVisible.Value = false;
+			m_settingRightSidebarVisible.Value = false;
+			m_settingTopMenuVisible.Value = false;
+			m_settingToolbarVisible.Value = false;
+		}
+
+		private void SetStatusText(String newText)
+		{
+			Window mainwnd = m_mainwnd;
+			if (mainwnd != null)
+			{
+				// Calls from other threads are queued with BeginInvoke and re-enter this method on
+				// the UI thread, so the text appears later and not before the return.
+				if (!mainwnd.Dispatcher.CheckAccess())
+				{
+					m_mainwnd.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new MainWindow_SetStatusText_Delegate(SetStatusText), newText);
+				}
+				else
+				{
+					m_statusBarField1.Text = m_statusPrefix.Value + " " + newText.Localize(m_mainwnd.Resources);
+				}
+			}
+		}
+
+		private void GetHelp(object sender, ExecutedRoutedEventArgs e)
+		{
+			String topic = "";
+			FrameworkElement feSource = e.Source as FrameworkElement;
+			if (feSource != null)
+			{
+				if (feSource.ToolTip != null)
+				{
+					topic = feSource.ToolTip.ToString();
+					Dictionary<String, String> helpTopicMapping = new Dictionary<String, String>();
+					helpTopicMapping.Add("Group_A-B-Distances", "a-b-distances");
+					helpTopicMapping.Add("Group_Alignment", "alignment");
+					helpTopicMapping.Add("Group_Calibration", "calibration");
+					helpTopicMapping.Add("Group_CameraControl", "camera-control");
+					helpTopicMapping.Add("Group_CameraSetup", "camera-setup");
+					helpTopicMapping.Add("Group_Cleaning", "cleaning");
+					helpTopicMapping.Add("Group_Comparison", "comparison");
+					helpTopicMapping.Add("Group_Fusion", "fusion");
+					helpTopicMapping.Add("Group_FusionResult", "fusion-result");
+					helpTopicMapping.Add("Group_HardwareSetup", "hardware-setup");
+					helpTopicMapping.Add("Group_PatternParametersForSLS", "pattern-parameters");
+					helpTopicMapping.Add("Group_Project", "project");
+					helpTopicMapping.Add("Group_ProjectorControl", "projector-control");
+					helpTopicMapping.Add("Group_ProjectorSetup", "projector-setup");
+					helpTopicMapping.Add("Group_ScanList", "scan-list");
+					helpTopicMapping.Add("Group_ScanResult", "scan-result");
+					helpTopicMapping.Add("Group_SetupType", "setup-type");
+					helpTopicMapping.Add("Group_StructuredLightScanning", "structured-light-scanning");
+					helpTopicMapping.Add("Group_Texturing", "texturing");
+					helpTopicMapping.TryGetValue(feSource.ToolTip.ToString(), out topic);
+				}
+			}
+			OpenWebPage("http://www.hp.example/go/HP3DSWProV5manual");
+		}
+
+		private void GetHelp(string topic)
+		{
+			OpenWebPage("http://www.hp.example/go/HP3DSWProV5manual");
+		}
+
+		/// <summary>
+		/// Copies the text of the direct child TextBox named "value" into the one named
+		/// "ValueTextBox" and pushes it to the binding source. Nothing happens unless both are
+		/// found among the direct children.
+		/// </summary>
+		private void RestoreNumericUpDownValue(object sender, ExecutedRoutedEventArgs e)
+		{
+			Visual vw = e.Parameter as Visual;
+			if (vw != null)
+			{
+				TextBox valueTextBox2 = null;
+				TextBox ValueTextBox2 = null;
+				int count = VisualTreeHelper.GetChildrenCount(vw);
+				for (int i = 0; i < count; i++)
+				{
+					TextBox valueTextBox = VisualTreeHelper.GetChild(vw, i) as TextBox;
+					if (valueTextBox != null)
+					{
+						if (valueTextBox.Name == "value")
+						{
+							valueTextBox2 = valueTextBox;
+						}
+						if (valueTextBox.Name == "ValueTextBox")
+						{
+							ValueTextBox2 = valueTextBox;
+						}
+					}
+				}
+
+				if (valueTextBox2 != null && ValueTextBox2 != null)
+				{
+					ValueTextBox2.Text = valueTextBox2.Text;
+					ValueTextBox2.GetBindingExpression(TextBox.TextProperty).UpdateSource();
+				}
+			}
+		}
+
+		private void ClearProject(object sender, ExecutedRoutedEventArgs e)
+		{
+			ClearProject("_l10n_Project_BnClear_Text_n01l_");
+		}
+
+		/// <summary>
+		/// Returns false only when the user picks Cancel (button 0) on the unsaved-changes prompt.
+		/// Clearing the project name also disables Save through CanSaveProject.
+		/// </summary>
+		private bool ClearProject(String title)
+		{
+			if (m_shapeFusionUI.Project_CheckUnsavedChanges())
+			{
+				m_notification.SetMessage("_l10n_Project_DiscardChanges_n01l_", title, Notification.Type.Info, 1, 0);
+				m_notification.SetButton("_l10n_Cancel_n01l_", 0);
+				m_notification.SetButton("_l10n_Discard_n01l_", 1);
+
+				if (m_notification.Show() == 0)
+					return false;
+			}
+
+			m_shapeFusionUI.Project_Clear();
+			m_settingProjectName.Value = "";
+			return true;
+		}
+
+		/// <summary>
+		/// This runs on the progress worker. An empty name leaves Result unchanged.
+		/// </summary>
+		private void LoadProject_DoWork(object sender, DoWorkEventArgs e)
+		{
+			String pname = e.Argument as String;
+			if (!String.IsNullOrEmpty(pname))
+			{
+				m_progressManager.Result = (int)m_shapeFusionUI.Project_LoadFromFile(pname);
+			}
+		}
+
+		private void CanSaveProject(object sender, CanExecuteRoutedEventArgs e)
+		{
+			e.CanExecute = !String.IsNullOrEmpty(m_settingProjectName.Value);
+		}
+
+		/// <summary>
+		/// With no project name yet, saving falls back to Save As. Otherwise the path is
+		/// dir\name.hp3dscanproj.
+		/// </summary>
+		private void SaveProject(object sender, ExecutedRoutedEventArgs e)
+		{
+			LicensedFunctionsData lfd = m_lfd;
+			if (lfd != null && lfd.isOk)
+			{
+				if (String.IsNullOrEmpty(m_settingProjectName.Value)) {
+					SaveProjectAs(sender, e);
+				} else {
+					String pname = m_settingProjectDir.Value + @"\" + m_settingProjectName.Value + ".hp3dscanproj";
+					// The progress step count is the object count plus one; for example, 3 objects
+					// give 4 steps.
+					int numObjects = m_shapeFusionUI.Project_GetObjectCount() + 1;
+					Console.WriteLine("Saving project to {0}...", pname);
+					m_statusBarField1.Text = "_l10n_Project_Save_Status_n01l_".Localize(m_mainwnd.Resources);
+					m_progressManager.StartProgressCout(new DoWorkEventHandler(SaveProject_DoWork), pname, 62, numObjects, false, new RunWorkerCompletedEventHandler(SaveProject_AfterWork));
+				}
+			}
+			else
+			{
+				m_notification.Show("_l10n_Error_Save_LicenseProblem_n01l_", "_l10n_Title_Save_n01l_", Notification.Type.Error);
+			}
+		}
+
+		private void SaveProjectAs(object sender, ExecutedRoutedEventArgs e)
+		{
+			LicensedFunctionsData lfd = m_lfd;
+			if (lfd != null && lfd.isOk)
+			{
+				System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog();
+
+				if (!String.IsNullOrEmpty(m_settingProjectDir.Value))
+				{
+					saveFileDialog.InitialDirectory = (String)m_settingProjectDir.Value;
+				}
+
+				if (!String.IsNullOrEmpty(m_settingProjectName.Value))
+				{
+					saveFileDialog.FileName = m_settingProjectName.Value + ".hp3dscanproj";
+				}
+
+				saveFileDialog.Title = "_l10n_Project_BnSave_Text_n01l_".Localize(m_mainwnd.Resources);
+				saveFileDialog.DefaultExt = ".hp3dscanproj";
+				saveFileDialog.Filter = "IXVEVO 3D Scan Project File (*.hp3dscanproj)|*.hp3dscanproj";
+
+				if (DialogResult.OK == saveFileDialog.ShowDialog())
+				{
+					// Directory and name are stored before saving starts, so a later plain Save
+					// writes to the same file.
+					m_settingProjectDir.Value = Path.GetDirectoryName(saveFileDialog.FileName);
+					m_settingProjectName.Value = Path.GetFileNameWithoutExtension(saveFileDialog.FileName);
+					int numObjects = m_shapeFusionUI.Project_GetObjectCount() + 1;
+
+					Console.WriteLine("Saving project to {0}...", saveFileDialog.FileName);
+					m_statusBarField1.Text = "_l10n_Project_Save_Status_n01l_".Localize(m_mainwnd.Resources);
+					m_progressManager.StartProgressCout(new DoWorkEventHandler(SaveProject_DoWork), saveFileDialog.FileName, 62, numObjects, false, new RunWorkerCompletedEventHandler(SaveProject_AfterWork));
+				}
+			}
+			else
+			{
+				m_notification.Show("_l10n_Error_Save_LicenseProblem_n01l_", "_l10n_Title_Save_n01l_", Notification.Type.Error);
+			}
+		}
+			
+		/// <summary>
+		/// Only a part switching to "true" deactivates the other parts. The part named in e.title
+		/// keeps its flag.
+		/// </summary>
+		unsafe private void ActiveUIPartChanged(object sender, SettingChangedEventArgs e)
+		{
+			bool activate = true;
+
+			// deactivate all parts
+			if (e.value.ToLowerInvariant() == "true")
+			{
+				ShapeFusionUI shapeFusionUIRef = m_shapeFusionUI;
+				if (shapeFusionUIRef != null)
+				{
+					shapeFusionUIRef.StopTools();
+				}
+
+				if (e.title != "Setup")
+					m_isActive_HardwareSetup.Value = false;
+				if (e.title != "StructuredLight")
+					m_isActive_StructuredLight.Value = false;
+				if (e.title != "ShapeFusion")
+					m_isActive_ShapeFusion.Value = false;
+
+				if (m_isActive_ShapeFusion.Value == activate)
+				{
+					m_isActive_ScanView.Value = false;
+					m_isActive_ShapeFusionView.Value = true;
+					// View mode 0 is the fusion view and 1 is the scan view. Live view is paused
+					// only when no scan sequence is running, so a sequence can continue while
+					// fusion is shown.
+					NativeMethods.SetViewMode(m_v3dView.GetClientWnd(), 0);
+					if (!m_statusScanSequenceInProgress.Value)
+						NativeMethods.PauseLiveView(m_sls);
+				}
+				else
+				{
+					m_isActive_ShapeFusionView.Value = false;
+					m_isActive_ScanView.Value = true;
+					NativeMethods.SetViewMode(m_v3dView.GetClientWnd(), 1);
+
+					// switch back to auto view in live mode
+					if (m_settingAutoView.Value && m_scanView != null && !m_isActive_ShapeFusion.Value)
+					{
+						m_scanView.ShowLive(sender, null);
+					}
+				}
+
+				// left sidebar visibility is coupled with top menu visibility in maximized cam mode
+				if (m_settingTopMenuVisible.Value)
+				{
+					m_settingLeftSidebarVisible.Value = true;
+					m_settingRightSidebarVisible.Value = true;
+				}
+
+				ManageProcessorIdleState();
+			}
+			else if (!m_isActive_HardwareSetup.Value && !m_isActive_StructuredLight.Value && !m_isActive_ShapeFusion.Value)
+			{
+				m_settingLeftSidebarVisible.Value = false;
+				m_settingRightSidebarVisible.Value = false;
+			}
+		}
+
+		private void OnScanModeChanged(object sender, SettingChangedEventArgs e)
+		{
+			m_scanView.ShowLive(sender, null);
+		}
+
+		/// <summary>
+		/// A full 360° turn is split into numScans steps because one more step would land back on
+		/// the first view. A partial arc includes both end positions, so it is split into numScans
+		/// - 1 steps. For example, 360° with 8 scans gives 45°, and 180° with 5 scans also gives
+		/// 45°. Fewer than two scans means no rotation.
+		/// </summary>
+		private double GetTurntableRotationAngle(int totalAngle, int numScans)
+		{
+			if (numScans < 2)
+				return 0;
+
+			int div;
+			if (360 == totalAngle)
+				div = numScans;
+			else
+				div = numScans - 1;
+
+			if (0 == div)
+				return 0;
+			return (double)totalAngle / div;
+		}
+
+		/// <summary>
+		/// This repeats the rule in GetTurntableRotationAngle, so a change to one must be made in
+		/// both. The shown text is rounded to 3 decimals: 360° with 7 scans gives 51.428571…, shown
+		/// as "51.429°". ToString uses the current culture, so the decimal separator follows the
+		/// user's locale.
+		/// </summary>
+		private void OnTurntableParamsChanged(object sender, SettingChangedEventArgs e)
+		{
+			// compute angle
+			int numScans = m_settingTurntableNumberOfScans.Value;
+			int turnAngle = m_settingTurntableTotalScanAngle.Value;
+			double rotationAngle;
+			if (numScans < 2)
+			{
+				rotationAngle = 0;
+			}
+			else
+			{
+				int div;
+				if (360 == turnAngle)
+					div = numScans;
+				else
+					div = numScans - 1;
+
+				if (0 == div)
+				{
+					rotationAngle = 0;
+				}
+				else
+				{
+					rotationAngle = (double)turnAngle / div;
+				}
+			}
+
+			// round
+			double rotationAngleR = Math.Round(rotationAngle, 3);
+
+			// update value
+			m_settingTurntableRotationAngleText.Value = rotationAngleR.ToString() + "°";
+		}
+
+		unsafe private void ShowDebugConsole(object sender, SettingChangedEventArgs e)
+		{
+			int mode = (e.value.ToLowerInvariant() == "true") ? 5 /*SW_SHOW*/ : 0 /*SW_HIDE*/;
+			ShowWindow(GetConsoleWindow(), mode);
+		}
+
+		private void OpenAdvancedSettings(object sender, ExecutedRoutedEventArgs e)
+		{
+			m_settings.ShowDialog(m_mainwnd, "_l10n_AdvancedSettings_n01l_".Localize(m_mainwnd.Resources), "/Settings", null, null);
+		}
+
+		/// <summary>
+		/// The main window closes only when preparing the update succeeded.
+		/// </summary>
+		private void StartAutoUpdate(object sender, ExecutedRoutedEventArgs e)
+		{
+			if (m_versionUpdate.GetVersionStatus() == VersionUpdate.VersionStatus.UpdateAvailable)
+			{
+				if (m_versionUpdate.PrepareVersionUpdate())
+					m_mainwnd.Close();
+			}
+		}
+
+		private void OpenWebPage(object sender, ExecutedRoutedEventArgs e)
+		{
+			OpenWebPage((string)e.Parameter);
+		}
+		/// <summary>
+		/// Null or empty targets are ignored, and a failure to start is logged, not thrown.
+		/// </summary>
+		private void OpenWebPage(String htmlPage)
+		{
+			if (!String.IsNullOrEmpty(htmlPage))
+			{
+				try
+				{
+					Process.Start(htmlPage);
+				}
+				catch (Exception ex)
+				{
+					Console.WriteLine(ex.Message);
+					Console.WriteLine(htmlPage);
+				}
+			}
+		}
+
+		private void StartProcessAbs(object sender, ExecutedRoutedEventArgs e)
+		{
+			StartProcess((string)e.Parameter, "");
+		}
+		/// <summary>
+		/// The relative name is joined to the application base directory.
+		/// </summary>
+		private void StartProcessRel(object sender, ExecutedRoutedEventArgs e)
+		{
+			String processFilename = (string)e.Parameter;
+			StartProcess(AppDomain.CurrentDomain.BaseDirectory + @"/" + processFilename, "");
+		}
+
+		private void ShowThirdPartyLicenses( object sender, ExecutedRoutedEventArgs e )
+		{
+			var pdfPath = AppDomain.CurrentDomain.BaseDirectory + @"/Third_Party_Licenses";
+			Process.Start( pdfPath );
+		}
+
+		private void TakeScreenshot(object sender, ExecutedRoutedEventArgs e)
+		{
+			V3dView v3dView = m_v3dView;
+			if (v3dView != null)
+			{
+				if (!v3dView.Focused)
+				{
+					m_v3dView.Focus(); // to make remote app work when clicking refresh button
+				}
+				if (!m_v3dView.TakeScreenshot())
+				{
+					m_notification.Show("_l10n_Error_TakeScreenshot_n01l_", "_l10n_Title_TakeScreenshot_n01l_", Notification.Type.Error);
+				}
+			}
+		}
+		private void StopTools(object sender, ExecutedRoutedEventArgs e)
+		{
+			ShapeFusionUI shapeFusionUIRef = m_shapeFusionUI;
+			if (shapeFusionUIRef != null)
+			{
+				shapeFusionUIRef.StopTools();
+			}
+		}
+		private void SelectTool(object sender, ExecutedRoutedEventArgs e)
+		{
+			String it = e.Parameter as String;
+			// Only the first character of the parameter selects the tool, and only while shape
+			// fusion is active.
+			if (it != null && it.Length > 0 && m_isActive_ShapeFusion.Value)
+			{
+				m_shapeFusionUI.SelectTool(it[0]);
+			}
+		}
+		private void ShowInfoDialog(object sender, ExecutedRoutedEventArgs e)
+		{
+			String uiText;
+			// A string is shown as given. Any other parameter is serialized to XAML text first.
+			if (e.Parameter.GetType() == typeof(String))
+			{
+				uiText = (String)e.Parameter;
+			}
+			else
+			{
+				uiText = System.Windows.Markup.XamlWriter.Save((e.Parameter));
+			}
+			Window window = null;
+			MessageDialog.Show(ref window, "Info", uiText, m_mainwnd, false, false);
+		}
+
+		/// <summary>
+		/// The dialog content is built as a XAML string, and every _l10n_…_n01l_ token in it is
+		/// replaced by Localize before display.
+		/// </summary>
+		private void ShowLicenseInfo( object sender, ExecutedRoutedEventArgs e )
+		{
+			String versionLicenseText = "";
+			versionLicenseText += "<StackPanel>\n";
+			versionLicenseText += "<Grid Margin='16' Width='525' Height='300' Background='{DynamicResource BrushGroupBackground}'>\n";
+			versionLicenseText += "<TextBlock Margin='16' FontFamily='Arial' TextWrapping='Wrap' LineHeight='22'>\n";
+			versionLicenseText += "   <Image Source='pack://siteoforigin:,,,/gfx/logo_inverse.png' HorizontalAlignment='Left' Stretch='None' Margin='0,0,0,16' />\n";
+			versionLicenseText += "	<LineBreak/>\n";
+			versionLicenseText += "	<Run Text='" + "IXVEVO 3D Scan 5'" + " FontSize='16' FontWeight='Bold' />\n";
+			versionLicenseText += @"	<LineBreak/>" + "\n";
+
+			if (LicensedFunctionsWrapper_IXMELIX5.IsPro(m_lfd))
+				versionLicenseText += @"	<Bold>Pro Edition</Bold>" + "\n";
+			else
+				versionLicenseText += @"	<Bold>Trial Edition (not licensed)</Bold>" + "\n";
+
+			versionLicenseText += @"	<LineBreak/>" + "\n";
+			if( !String.IsNullOrEmpty(m_lfd.regId) && (m_lfd.regId[5] == 'D') )
+			{
+				versionLicenseText += @"	<Bold>--- LIMITED DEMO ---</Bold>" + "\n";
+				versionLicenseText += @"	<LineBreak/>" + "\n";
+			}
+			versionLicenseText += @"	<Run Text='" + "_l10n_License_Version_n01l_ " + "5.6.0.2037" + ", " + "\"751bef2c\"" + @"' />" + "\n";
+			versionLicenseText += @"	<LineBreak/>" + "\n";
+			versionLicenseText += @"	<Run Text='64 bit' />" + "\n";
+			versionLicenseText += @"	<LineBreak/>" + "\n";
+			versionLicenseText += @"	<LineBreak/>" + "\n";
+			versionLicenseText += @"	<Bold>" + "_l10n_License_RegID_n01l_:" + "</Bold>" + "\n";
+			versionLicenseText += @"	<LineBreak/>" + "\n";
+			versionLicenseText += @"	<TextBox Text='" + m_lfd.regId + "' Background='Transparent' BorderThickness='0' IsReadOnly='True'/>" + "\n";
+			versionLicenseText += @"	<LineBreak/>" + "\n";
+			versionLicenseText += @"	<LineBreak/>" + "\n"; 
+			versionLicenseText += @"	<Bold>" + "_l10n_License_Status_n01l_:" + "</Bold>" + "\n";
+			versionLicenseText += @"	<LineBreak/>" + "\n";
+			versionLicenseText += @"	<Run Text='" + m_lfd.licenseStatusString + "'" + @" />" + "\n";
+			versionLicenseText += @"</TextBlock>" + "\n";
+			versionLicenseText += @"</Grid>" + "\n";
+			versionLicenseText += @"	<StackPanel Orientation='Horizontal' HorizontalAlignment='Center'>" + "\n";
+			versionLicenseText += "\t\t<Button Content=\"" + "_l10n_License_CopyRegID_n01l_" + "\" Command='{DynamicResource CopyRegId2Clipboard}' Margin='16' HorizontalAlignment='Left' Padding='4' />" + "\n";
+
+			// The upgrade button appears only when the license is not OK.
+			if (!m_lfd.isOk)
+				versionLicenseText += "\t\t<Button Content=\"" + "_l10n_License_Upgrade_n01l_" + "\" Command='{DynamicResource ShowUpgrader}' Margin='16' HorizontalAlignment='Right' Padding='4' />" + "\n";
+
+			versionLicenseText += @"	</StackPanel>" + "\n";
+			versionLicenseText += @"</StackPanel>" + "\n";
+
+			String title = "_l10n_Menu_LicenseAndVersion_n01l_".Localize(m_mainwnd.Resources);
+			String uiText = versionLicenseText.Localize(m_mainwnd.Resources);
+
+			Window window = null;
+			MessageDialog.Show(ref window, title, uiText, m_mainwnd, false, false);
+
+			// add this custom command to copy reg.ID to clipboard
+			CommandBinding cb2clipboard = new CommandBinding(window.FindResource("CopyRegId2Clipboard") as RoutedCommand, CopyRegId2Clipboard);
+			window.CommandBindings.Add(cb2clipboard);
+
+			// bind dialog view shortcut button to license website
+			CommandBinding cb2website = new CommandBinding(window.FindResource("ShowUpgrader") as RoutedCommand, ShowUpgrader);
+			window.CommandBindings.Add(cb2website);
+		}
+		private bool CreateSupportRequest_Helper_WriteMO(TextWriter writer, ManagementObject mo, String elementName)
+		{
+			return CreateSupportRequest_Helper_WriteMO(writer, mo, elementName, elementName);
+		}
+		/// <summary>
+		/// Writes nothing and returns false when the object, the property or its value is null.
+		/// Otherwise it writes one line as "  description: value".
+		/// </summary>
+		private bool CreateSupportRequest_Helper_WriteMO(TextWriter writer, ManagementObject mo, String elementName, String description)
+		{
+			if (null == mo)
+				return false;
+
+			if (null == mo.Properties[elementName])
+				return false;
+
+			if (null == mo.Properties[elementName].Value)
+				return false;
+
+			writer.WriteLine("  " + description + ": " + mo.Properties[elementName].Value.ToString());
+			return true;
+		}
+
+		/// <summary>
+		/// The old language flag is cleared before the new one is set, and m_language.Name is
+		/// updated last because the old name is needed to find the old flag. Choosing the language
+		/// already active clears and then sets the same flag, so it ends up true.
+		/// </summary>
+		private void SetLanguage(string languageName)
+		{	
+			BoolSetting boolSetting = null;
+			m_settings.GetScopeSetting(ref boolSetting, "/Settings/Language/*[@title='Language_" + m_language.Name + "']");
+			boolSetting.Value = false;
+
+			boolSetting = null;
+			m_settings.GetScopeSetting(ref boolSetting, "/Settings/Language/*[@title='Language_" + languageName + "']");
+			boolSetting.Value = true;
+
+			m_language.Name = languageName;
+		}
+
+		private void SetLanguage(object sender, ExecutedRoutedEventArgs e)
+		{
+			// Parameters that are not strings are ignored and no notice is shown.
+			if (e.Parameter.GetType() == typeof(String))
+			{
+				SetLanguage((string)e.Parameter);
+
+				m_notification.Show("_l10n_Info_Language_Changed_n01l_", "_l10n_Info_n01l_", Notification.Type.Info);
+			}
+		}
+
+		private void CopyRegId2Clipboard( object sender, ExecutedRoutedEventArgs e )
+		{
+			try
+			{
+				// Clipboard access can fail while another process holds it, so errors are reported
+				// instead of thrown.
+				if( m_lfd != null && m_lfd.regId != null )
+				{
+					System.Windows.Clipboard.Clear( );
+					System.Windows.Clipboard.SetText( m_lfd.regId );
+				}
+			}
+			catch (Exception ex)
+			{
+				m_notification.Show("Error copying Reg.ID to clipboard", "", Notification.Type.Error);
+				Console.WriteLine("Error copying Reg.ID to clipboard: {0}", ex.Message);
+			}
+		}
+
+		private void EnableTurntable(object sender, SettingChangedEventArgs e)
+		{
+			// The comparison is case-insensitive, so "True" and "TRUE" both enable the plugin.
+			bool enable = e.value.ToLowerInvariant() == "true";
+			UpdateTurntablePlugin(enable);
+		}
+
+		private void ScanErase(object sender, ExecutedRoutedEventArgs e)
+		{
+			m_structuredLightUI.OnScanErase(sender, e);
+			m_scanView.OnScanErase(sender, e);
+		}
+
+		private void EraseTexture(object sender, ExecutedRoutedEventArgs e)
+		{
+			m_scanView.OnEraseTexture(sender, e);
+		}
+
+		/// <summary>
+		/// A scan can start only while the grabber runs and both the scan and calibration state
+		/// machines are idle. In turntable mode the turntable must also be connected.
+		/// </summary>
+		private void CanStartScan(object sender, CanExecuteRoutedEventArgs e)
+		{
+			bool isLive = m_statusGrabberIsRunning.Value;
+			e.CanExecute = isLive && m_stateMachine.CurrentScanStatus == ScanStatus.Idle && m_stateMachine.CurrentCalibStatus == CalibStatus.Idle;
+
+			if (m_settingScanMode.Value == "turntable")
+			{
+				e.CanExecute = e.CanExecute && m_settingTurntableConnected.Value;
+			}
+		}
+
+		private void ScanAddToFusion(object sender, ExecutedRoutedEventArgs e)
+		{
+			m_structuredLightUI.ScanAddToFusion(sender, e);
+		}
+
+		/// <summary>
+		/// A failed scan moves the state machine to Cancel and warns that no data was produced.
+		/// </summary>
+		private void OnScanDone(object sender, ScanDoneEventArgs e)
+		{
+			if (e.Successful)
+			{
+				m_stateMachine.CurrentScanStatus = ScanStatus.ScanningDone;
+			}
+			else
+			{
+				m_stateMachine.CurrentScanStatus = ScanStatus.Cancel;
+				m_notification.Show("_l10n_Warning_SLS_NoData_n01l_", "_l10n_Title_StructuredLightScanning_n01l_", Notification.Type.Warning);
+			}
+		}
+
+		/// <summary>
+		/// The product attribute of the chosen profile selects the structured light scanner before
+		/// the hardware setup UI applies the profile's camera setup. Titles with no matching
+		/// profile node are ignored.
+		/// </summary>
+		unsafe private void OnProfileChosen(object sender, SettingChangedEventArgs e)
+		{
+			String title = e.value;
+			if (null != title)
+			{
+				Console.WriteLine("Selected profile: {0}", title);
+				XmlNode node = m_settings.GetXmlDocument().SelectSingleNode("/Settings/HardwareSetupProfiles/*[@title='" + title + "']");
+				if (null != node)
+				{
+					// fix the structured light method based on profile setting
+					String productName = node.Attributes["product"].Value;
+					SelectStructuredLightScannerBaseOnProductName(productName);
+					// set up camera device based on profile
+					HwSetupUI hwSetupUI = m_hwSetupUI;
+					if (hwSetupUI != null)
+					{
+						hwSetupUI.OnProfileChosen(sender, e);
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// On failure, the notification already filled in elsewhere is shown before the calibration
+		/// state is set to Cancel.
+		/// </summary>
+		private void OnProjCalibDone(object sender, CalibDoneEventArgs e)
+		{
+			if (e.Successful)
+			{
+				m_stateMachine.CurrentCalibStatus = CalibStatus.ProjCalibDone;
+			}
+			else
+			{
+				m_notification.Show();
+				m_stateMachine.CurrentCalibStatus = CalibStatus.Cancel;
+			}
+		}
+
+		private void AddCalibrationView(object sender, ExecutedRoutedEventArgs e)
+		{
+			m_stateMachine.CurrentAddFlatPlateViewStatus = AddFlatPlateViewStatus.Start;
+		}
+
+		/// <summary>
+		/// Any calibration target other than "Corner" goes through the flat plate views. Only
+		/// "Corner" starts the calibration state machine.
+		/// </summary>
+		private void CalibrateCamera(object sender, ExecutedRoutedEventArgs e)
+		{
+			if (m_settings.GetAttributeSetting("/Settings/Calibration/*[@title='CalibrationTarget']").Value.CompareTo("Corner") != 0)
+			{
+				m_hwSetupUI.CalibrateFlatPlateViews(sender, e);
+			}
+			else
+			{
+				m_stateMachine.CurrentCalibStatus = CalibStatus.StartCalib;
+			}
+		}
+
+		/// <summary>
+		/// Sets the recalibration request and then starts the scan state machine from Start.
+		/// </summary>
+		private void RecalibrateProjector(object sender, ExecutedRoutedEventArgs e)
+		{
+			m_structuredLightUI.RequestProjectorRecalibration();
+			m_stateMachine.CurrentScanStatus = ScanStatus.Start;
+		}
+
+		/// <summary>
+		/// Recalibration is offered only with more than one photo camera and a projector that is
+		/// already calibrated.
+		/// </summary>
+		unsafe private void CanRecalibrateProjector(object sender, CanExecuteRoutedEventArgs e)
+		{
+			e.CanExecute = false;
+			StructuredLightScanner* sls = m_sls;
+			if (sls != null && m_sls->getNumPhotoCameras() > 1 && NativeMethods.IsProjectorCalibrated(m_sls))
+			{
+				e.CanExecute = true;
+			}
+		}
+
+		/// <summary>
+		/// Setting DialogResult on a window shown as a dialog closes it with a true result.
+		/// </summary>
+		private void AcceptLicenseAgreement(object sender, ExecutedRoutedEventArgs e)
+		{
+			Window window = FindAncesterWindow((DependencyObject)e.OriginalSource);
+			bool? dialogResult = true;
+			window.DialogResult = dialogResult;
+		}
+
+
+		private ShapeFusionUI GetShapeFusionUI()
+		{
+			return m_shapeFusionUI;
+		}
+
+		private void ManageProcessorIdleState()
+		{
+			// Idle states are disabled only when the prevent setting is on and shape fusion is not
+			// the active part. In every other combination they stay enabled.
+			bool enableIdleState = !(m_settingPreventProcessorIdleState.Value && !m_isActive_ShapeFusion.Value);
+			// The native setter is called only on a real change, so repeated UI switches do not
+			// touch the system state.
+			if (NativeMethods.IsProcessorIdleStateEnabled() != enableIdleState)
+				NativeMethods.SetProcessorIdleStateEnabled(enableIdleState);
+		}
+
+		private void PreventProcessorIdleState_Changed(object sender, SettingChangedEventArgs e)
+		{
+			ManageProcessorIdleState();
+		}
+
+		/// <summary>
+		/// This only raises the cancellation flag and does not wait. Idle state machines are left
+		/// untouched.
+		/// </summary>
+		private void OnSleep()
+		{
+			// cancel any running process because we got disconnected
+			if (m_stateMachine.CurrentScanStatus != ScanStatus.Idle || m_stateMachine.CurrentCalibStatus != CalibStatus.Idle)
+			{
+				m_progressManager.CancellationPending = true;
+			}
+		}
+
+		/// <summary>
+		/// Reconnecting is deferred by 500 ms after wake-up and happens only if the turntable was
+		/// marked connected.
+		/// </summary>
+		private void OnWakeup()
+		{
+			if (m_settingTurntableConnected.Value)
+				Delayed.Call(500, ReconnectTurntable);
+		}
+
+		/// <summary>
+		/// Losing the stage clears the connected setting and unloads the turntable plugin. Only a
+		/// turntable scan that is in progress is cancelled with an error; other scan modes
+		/// continue.
+		/// </summary>
+		private void OnStageRemoved()
+		{
+			// cancel any running process because we got disconnected
+			if (m_settingTurntableConnected.Value)
+			{
+
+				m_settingTurntableConnected.Value = false;
+				UpdateTurntablePlugin(false);
+				if ("turntable" == m_settingScanMode.Value && ScanStatus.Idle != m_stateMachine.CurrentScanStatus)
+				{
+					m_progressManager.CancellationPending = true;
+					m_notification.Show("_l10n_Error_Turntable_Lost_n01l_ _l10n_Error_SLS_Failed_n01l_", "_l10n_Title_StructuredLightScanning_n01l_", Notification.Type.Error);
+				}
+			}
+		}
+
+		private void OnCameraRemoved()
+		{
+			// cancel any running process because we got disconnected
+			if (m_stateMachine.CurrentScanStatus != ScanStatus.Idle || m_stateMachine.CurrentCalibStatus != CalibStatus.Idle)
+			{
+				m_progressManager.CancellationPending = true;
+			}
+		}
+		#endregion
+
+		#region IDisposable
+		/// <summary>
+		/// Resources are released only on the explicit Dispose path (disposing true).
+		/// </summary>
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			if (disposing)
+			{
+				ReleaseResources();
+			}
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			System.GC.SuppressFinalize(this);
+		}
+		#endregion
+
+		#region native
+		[DllImport("kernel32.dll")]
+		private static extern IntPtr GetConsoleWindow();
+
+		[DllImport("user32.dll")]
+		[return: MarshalAs(UnmanagedType.Bool)]
+		private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+		#endregion
+
+		#region private fields
+		private SystemListener m_sysListener;
+		private Window m_mainwnd;
+		private TextBlock m_statusBarField1;
+		private Notification m_notification;
+		private Settings m_settings;
+		private Language m_language;
+		private ShapeFusionUI m_shapeFusionUI;
+		private V3dView m_v3dView;
+		private bool m_v3dViewCreated;
+		private unsafe HardwareSetup* m_hwSetup;
+		private HwSetupUI m_hwSetupUI;
+		private CameraUI2 m_cameraUI2;
+		private StructuredLightUI m_structuredLightUI;
+		private SLPatternWindow m_slPatternWindow;
+		private ScanView m_scanView;
+		unsafe private StructuredLightScanner* m_sls;
+        unsafe private IMotor* m_turntable;
+		private Scripter m_scripter;
+		private readonly StateMachine m_stateMachine;
+		private GUI.WpfProgressManager m_progressManager;
+		private TrayIcon m_trayIcon;
+		private String m_projectToBeLoaded;
+		private TakeScreenshotGUI m_takeScreenshotGUI;
+		private VersionUpdate m_versionUpdate;
+		private LicensedFunctionsData m_lfd;
+		private System.Windows.Threading.DispatcherTimer m_dispatcherTimer;
+		private bool m_keepRunning;
+		private BoolSetting m_isActive_HardwareSetup;
+		private BoolSetting m_isActive_StructuredLight;
+		private BoolSetting m_isActive_ShapeFusion;
+		private BoolSetting m_isActive_ScanView;
+		private BoolSetting m_isActive_ShapeFusionView;
+		private BoolSetting m_settingAutoView;
+		private BoolSetting m_settingEnableTexturing;
+		private BoolSetting m_settingAutoGrabTexture;
+		private AttributeSetting m_settingScanMode;
+		private AttributeSetting m_settingSequenceMotionType;
+		private BoolSetting m_settingAutoNextScan;
+		private BoolSetting m_settingBackgroundRemovalEnabled;
+		private BoolSetting m_settingExtendedView;
+		private AttributeSetting m_statusPrefix;
+		private BoolSetting m_settingIsCurrentlyScanning;
+		private BoolSetting m_settingIsCurrentlyCalibrating;
+		private BoolSetting m_statusScanSequenceInProgress;
+		private BoolSetting m_statusGrabberIsRunning;
+		private BoolSetting m_settingTurntableConnected;
+		private BoolSetting m_settingTurntableInitActive;
+		private SettingDouble m_settingTurntableInitProgress;
+		private long m_turntableInitStartTime;
+		private long m_turntableInitEndTime;
+		private NodeSetting m_settingTurntableNumberOfScans;
+		private NodeSetting m_settingTurntableTotalScanAngle;
+		private AttributeSetting m_settingTurntableRotationAngleText;
+		private SettingDouble m_settingTurntableRotationAngle;
+		private BoolSetting m_settingTurntableTilted;
+		private BoolSetting m_settingTurntableTiltAvailable;
+		private BoolSetting m_settingCanSave;
+		private NodeSetting m_settingWindowState;
+		private BoolSetting m_settingPreventProcessorIdleState;
+		private BoolSetting m_settingLeftSidebarVisible;
+		private BoolSetting m_settingRightSidebarVisible;
+		private BoolSetting m_settingTopMenuVisible;
+		private BoolSetting m_settingToolbarVisible;
+		private AttributeSetting m_settingProjectDir;
+		private AttributeSetting m_settingProjectName;
+		private BoolSetting m_settingUseSingleProjectFile;
+		private BoolSetting m_settingProjectHasUnsavedChanges;
+		private CrashDetector m_crashDetector;
+		private Window m_progressDlg;
+		private delegate void MainWindow_SetStatusText_Delegate(String newText);
+		#endregion
+	}//MainClass
+}
