@@ -346,6 +346,19 @@ namespace GUI
             return System.IntPtr.Zero;
         } 
 
+        /// <summary>
+        /// Stops and frees the cout watcher.
+        /// </summary>
+        public unsafe void ReleaseResources()
+        {
+            if ((m_coutWatcher != null))
+            {
+                NativeMethods.CoutWatcherStop(m_coutWatcher);
+                NativeMethods.OperatorDelete((void*)m_coutWatcher, 128ul);
+                m_coutWatcher = null;
+            }
+        } 
+
         protected void CancelButtonClicked(object sender, System.Windows.RoutedEventArgs e)
         {
             // The engine is told to stop as well, because the flag alone is only seen by code that

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Forms;
 using System.IO;
 using Microsoft.Win32;
-using UtilityMethods;
 
 namespace IXMELIX
 {
@@ -41,6 +40,8 @@ namespace IXMELIX
 
         protected void Exit(object sender, EventArgs e)
         {
+            // The same way out as the close command of the main window
+            GUI.NativeMethods.SendCommand(this.m_mainwnd, "CloseIXMELIX");
         }
 
         #region IDisposable
@@ -71,6 +72,30 @@ namespace IXMELIX
         }
 
         static string crashDetectionFileName = "RalroNoRunning.txt";
+
+        /// <summary>
+        /// A crash detection file left by an earlier run means that run did not end through Dispose.
+        /// </summary>
+        public CrashDetector()
+        {
+            string path = AppDomain.CurrentDomain.BaseDirectory + crashDetectionFileName;
+            this.didDetectApplicationCrash = File.Exists(path);
+            File.WriteAllText(path, "Started " + DateTime.Now.ToString("s"));
+        }
+
+        /// <summary>
+        /// Path prefix of the files a run writes beside the crash detection file ("prefix_*").
+        /// </summary>
+        public string getCarvedFilePath()
+        {
+            return AppDomain.CurrentDomain.BaseDirectory + "RalroNoRunning";
+        }
+
+        public static void DeleteMatchingFiles(string pattern)
+        {
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(pattern), Path.GetFileName(pattern)))
+                File.Delete(file);
+        }
 
         #region IDisposable
         protected virtual void Dispose(bool disposing)

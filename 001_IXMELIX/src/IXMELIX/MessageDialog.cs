@@ -1,0 +1,33 @@
+using System.Windows;
+using System.Windows.Markup;
+
+namespace IXMELIX
+{
+	/// <summary>
+	/// A window whose content is given as XAML text (the WPF namespace is the default one).
+	/// </summary>
+	static class MessageDialog
+	{
+		/// <summary>
+		/// window is set before the dialog shows. Modal: returns the DialogResult; otherwise null.
+		/// </summary>
+		public static bool? Show(ref Window window, string title, string xamlText, Window owner, bool modal, bool resizable)
+		{
+			ParserContext context = new ParserContext();
+			context.XmlnsDictionary.Add("", "http://schemas.microsoft.com/winfx/2006/xaml/presentation");
+			context.XmlnsDictionary.Add("x", "http://schemas.microsoft.com/winfx/2006/xaml");
+
+			window = new Window();
+			window.Title = title;
+			window.Content = XamlReader.Parse(xamlText, context);
+			window.Owner = owner;
+			window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+			window.SizeToContent = SizeToContent.WidthAndHeight;
+			window.ResizeMode = resizable ? ResizeMode.CanResize : ResizeMode.NoResize;
+			if (modal)
+				return window.ShowDialog();
+			window.Show();
+			return null;
+		}
+	}
+}
