@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
@@ -17,6 +18,115 @@ namespace IXMELIX
         protected BoolSetting m_perUser;
         protected BoolSetting m_perComputer;
 
+        /// <summary>
+        /// Loads Settings.xml from the program folder, then the user's values over it, and builds
+        /// the advanced settings window.
+        /// </summary>
+        public Settings() {
+            this.m_XPathEventList = new List<KeyValuePair<string, SettingChangedEventHandler>>();
+            XmlDocument xmlDocument = new XmlDocument();
+            xmlDocument.Load(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.xml"));
+            // A value set on an empty attribute inserts its text node instead of changing it.
+            xmlDocument.NodeChanged += new XmlNodeChangedEventHandler(this.ValueChanged);
+            xmlDocument.NodeInserted += new XmlNodeChangedEventHandler(this.ValueChanged);
+            this.m_xmlSettingsData = new XmlDataProvider();
+            this.m_xmlSettingsData.IsAsynchronous = false;
+            this.m_xmlSettingsData.Document = xmlDocument;
+            // The place of the user file is decided by the program folder's file alone: per user
+            // unless only per computer is chosen.
+            this.m_perUser = this.GetScopeSetting("/Settings/UserSettings/*[@title='PerUser']");
+            this.m_perComputer = this.GetScopeSetting("/Settings/UserSettings/*[@title='PerComputer']");
+            Environment.SpecialFolder folder = (this.m_perComputer.Value && !this.m_perUser.Value) ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.ApplicationData;
+            this.m_userSettingsFileName = System.IO.Path.Combine(Environment.GetFolderPath(folder), "IXMELIX", "UserSettings.xml");
+            if (this.UserSettingsFileExists()) {
+                XmlDocument userDocument = new XmlDocument();
+                userDocument.Load(this.m_userSettingsFileName);
+                Dictionary<string, string> userValues = new Dictionary<string, string>();
+                foreach (XmlElement userElem in userDocument.SelectNodes("/UserSettings/Setting")) {
+                    userValues[userElem.GetAttribute("path")] = userElem.GetAttribute("value");
+                }
+                // Set through the change hook, so an invalid stored value is flagged at once.
+                string userValue;
+                foreach (XmlElement xmlElem in xmlDocument.SelectNodes("//*[@value and @defaultvalue]")) {
+                    if (userValues.TryGetValue(GetTitlePath(xmlElem), out userValue)) {
+                        xmlElem.Attributes["value"].Value = userValue;
+                    }
+                }
+            }
+            this.m_advancedSettingsWnd = (Window)Application.LoadComponent(new Uri("/IXMELIX;component/SettingsWindow.xaml", UriKind.Relative));
+            this.m_advancedSettingsWnd.Closing += new CancelEventHandler(this.Closing);
+            this.m_advancedSettingsWnd.CommandBindings.Add(new CommandBinding((RoutedCommand)this.m_advancedSettingsWnd.FindResource("CloseDialog"), new ExecutedRoutedEventHandler(this.CloseDialog)));
+            this.m_advancedSettingsWnd.CommandBindings.Add(new CommandBinding((RoutedCommand)this.m_advancedSettingsWnd.FindResource("ResetToDefaultValue"), new ExecutedRoutedEventHandler(this.ResetToDefaultValue), new CanExecuteRoutedEventHandler(this.HasUserValue)));
+        }
+        /// <summary>
+        /// Writes the title path and value of every setting that differs from its default, except
+        /// those marked store="False" (states of the running program).
+        /// </summary>
+        public void SaveUserSettings() {
+            XmlDocument userDocument = new XmlDocument();
+            XmlElement root = userDocument.CreateElement("UserSettings");
+            userDocument.AppendChild(root);
+            foreach (XmlElement xmlElem in this.GetXmlDocument().SelectNodes("//*[@value != @defaultvalue and not(@store='False')]")) {
+                XmlElement userElem = userDocument.CreateElement("Setting");
+                userElem.SetAttribute("path", GetTitlePath(xmlElem));
+                userElem.SetAttribute("value", xmlElem.GetAttribute("value"));
+                root.AppendChild(userElem);
+            }
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(this.m_userSettingsFileName));
+            userDocument.Save(this.m_userSettingsFileName);
+        }
+        /// <summary>
+        /// A changed value attribute is checked against its element's type, min and max, then
+        /// every handler whose XPath selects the element is called.
+        /// </summary>
+        protected void ValueChanged(object sender, XmlNodeChangedEventArgs e) {
+            XmlAttribute valueAttribute = e.NewParent as XmlAttribute;
+            if ((valueAttribute == null) || (valueAttribute.Name != "value")) {
+                return;
+            }
+            XmlElement xmlElem = valueAttribute.OwnerElement;
+            bool isValid = IsValidValue(xmlElem);
+            if (isValid) {
+                xmlElem.RemoveAttribute("invalid");
+            }
+            else {
+                xmlElem.SetAttribute("invalid", "True");
+            }
+            XmlElement parentElem = xmlElem.ParentNode as XmlElement;
+            SettingChangedEventArgs args = new SettingChangedEventArgs(xmlElem.GetAttribute("title"), valueAttribute.Value, (parentElem != null) ? parentElem.GetAttribute("title") : null, xmlElem, isValid);
+            // A copy, since a handler may add handlers.
+            foreach (KeyValuePair<string, SettingChangedEventHandler> eventEntry in this.m_XPathEventList.ToArray()) {
+                foreach (XmlNode xmlNode in xmlElem.OwnerDocument.SelectNodes(eventEntry.Key)) {
+                    if (xmlNode == xmlElem) {
+                        eventEntry.Value(this, args);
+                        break;
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// type="bool" takes True/False, "int" and "double" take invariant numbers within the
+        /// optional min and max; any other value is valid for a setting without type.
+        /// </summary>
+        protected static bool IsValidValue(XmlElement xmlElem) {
+            string value = xmlElem.GetAttribute("value");
+            string type = xmlElem.GetAttribute("type");
+            bool boolValue;
+            int intValue;
+            double number;
+            if (type == "bool") {
+                return bool.TryParse(value, out boolValue);
+            }
+            if ((type != "int") && (type != "double")) {
+                return true;
+            }
+            if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out number) || ((type == "int") && !int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out intValue))) {
+                return false;
+            }
+            string min = xmlElem.GetAttribute("min");
+            string max = xmlElem.GetAttribute("max");
+            return !(((min.Length > 0) && (number < double.Parse(min, CultureInfo.InvariantCulture))) || ((max.Length > 0) && (number > double.Parse(max, CultureInfo.InvariantCulture))));
+        }
         public bool? ShowDialog(Window owner, string title, string xpath, string xpathExpandedNodes, string xpathSelectedNode) {
             this.m_advancedSettingsWnd.Owner = owner;
             if (title != null) {
