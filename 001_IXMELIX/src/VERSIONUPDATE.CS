@@ -74,7 +74,7 @@ class VersionUpdate : IDisposable
                             "  <Button Margin='100,0' Width='100' Height='30' Content='Cancel' IsCancel='True'/>" +
                             "</TextBlock>";
 
-        UtilityMethods.Module1.clm(ref this.progressDialog, "Update Progress", xamlDialog, this.mainWindow, true, false);
+        MessageDialog.Show(ref this.progressDialog, "Update Progress", xamlDialog, this.mainWindow, true, false);
         if (this.progressDialog.DialogResult.HasValue && this.progressDialog.DialogResult.Value)
         {
             try
@@ -108,6 +108,43 @@ class VersionUpdate : IDisposable
             client.CancelAsync();
         }
         return false;
+    }
+
+    /// <summary>
+    /// Compares the program's version with the latest one named in the update-info file at the
+    /// UpdateInfoURL setting, a text of "key=value" lines: "version=1.2.3.4" and
+    /// "url=<download address>". The file is read in the background; any failure leaves the
+    /// status as it is.
+    /// </summary>
+    public void CheckVersion()
+    {
+        string url = this.settings.GetAttributeSetting("/Settings/Service/*[@title='UpdateInfoURL']").Value;
+        if (!string.IsNullOrEmpty(url))
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate { ReadUpdateInfo(url); });
+    }
+
+    private void ReadUpdateInfo(string url)
+    {
+        try
+        {
+            var info = new System.Collections.Generic.Dictionary<string, string>();
+            foreach (string line in new WebClient().DownloadString(url).Split('\n'))
+            {
+                int separator = line.IndexOf('=');
+                if (separator > 0)
+                    info[line.Substring(0, separator).Trim()] = line.Substring(separator + 1).Trim();
+            }
+            this.currentVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+            this.latestVersion = new Version(info["version"]);
+            this.downloadURL = info["url"];
+            this.destinationFilename = Path.GetFileName(new Uri(this.downloadURL).LocalPath);
+            this.versionStatus = (this.latestVersion > this.currentVersion) ? VersionStatus.UpdateAvailable : VersionStatus.UpToDate;
+            SynchronizeUpdateAvailableSetting();
+        }
+        catch (Exception exception)
+        {
+            Console.WriteLine("  Update check failed: {0}", exception.Message);
+        }
     }
 
     public void CancelPendingVersionUpdate()

@@ -20,15 +20,10 @@ using System.Windows.Forms.Integration;
 using System.Xml;
 using TextBox = System.Windows.Controls.TextBox;
 
-using utils;
-using Ookii.Dialogs.Wpf;
-
 using scan;
 using plugin;
 using protection;
 using v3d;
-using Shape;
-using Win;
 
 namespace IXMELIX
 {
@@ -354,6 +349,263 @@ namespace IXMELIX
 		}
 		#endregion
 
+		#region start and shutdown
+		[STAThread]
+		static void Main(string[] args)
+		{
+			// Dispose releases the resources once the program has run
+			using (MainClass mainClass = new MainClass())
+			{
+				mainClass.Run(args);
+			}
+		}
+
+		/// <summary>
+		/// Builds everything, shows the main window and runs until m_keepRunning is cleared. The UI
+		/// parts are built when the window is loaded (OnLoaded1, OnLoaded2), and a project given
+		/// on the command line is loaded after them.
+		/// </summary>
+		unsafe private void Run(String[] args)
+		{
+			SplashScreen splashScreen = new SplashScreen();
+			splashScreen.Show();
+			splashScreen.Refresh();
+			m_crashDetector = new CrashDetector();
+
+			// "-screenshot=file;x;y;width;height[;waitSeconds]" or a project file
+			foreach (String arg in args)
+			{
+				if (arg.StartsWith("-screenshot="))
+					m_takeScreenshotGUI = TakeScreenshotGUI.New(arg.Substring("-screenshot=".Length));
+				else if (arg.EndsWith(".hp3dscanproj", StringComparison.OrdinalIgnoreCase) && File.Exists(arg))
+					m_projectToBeLoaded = Path.GetFullPath(arg);
+			}
+
+			// The application resources hold the commands; the settings dialog needs them already.
+			System.Windows.Application application = new System.Windows.Application();
+			application.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+			application.Resources = (ResourceDictionary)System.Windows.Application.LoadComponent(new Uri("/IXMELIX;component/AppResources.xaml", UriKind.Relative));
+
+			m_settings = new Settings();
+			ReadSettings();
+			m_settings.AddSettingChangedEvent("/Settings/Service/*[@title='ShowDebugConsole']", new SettingChangedEventHandler(ShowDebugConsole), true);
+
+			m_mainwnd = (Window)System.Windows.Application.LoadComponent(new Uri("/IXMELIX;component/MainWindow.xaml", UriKind.Relative));
+			m_statusBarField1 = (TextBlock)m_mainwnd.FindName("StatusBarField1");
+			m_notification = new Notification(m_mainwnd);
+			m_language = new Language(m_mainwnd, m_settings);
+			UIElement[] uiElementsToDisable = new UIElement[] {
+				(UIElement)m_mainwnd.FindName("TopMenuVisible"), (UIElement)m_mainwnd.FindName("ToolbarVisible"),
+				(UIElement)m_mainwnd.FindName("LeftSidebarVisible"), (UIElement)m_mainwnd.FindName("RightSidebarVisible") };
+			m_progressManager = new GUI.WpfProgressManager(
+				(System.Windows.Controls.ProgressBar)m_mainwnd.FindName("ProgressBar"),
+				(System.Windows.Controls.Button)m_mainwnd.FindName("CancelButton"),
+				m_mainwnd, uiElementsToDisable);
+
+			ReadLicense();
+
+			// scanner devices
+			m_sls = StructuredLightScanner.Create();
+			m_hwSetup = HardwareSetup.Create();
+			m_sysListener = new SystemListener(m_mainwnd);
+			m_sysListener.OnSleep += OnSleep;
+			m_sysListener.OnWakeup += OnWakeup;
+			m_sysListener.OnStageRemoved += OnStageRemoved;
+			m_sysListener.OnCameraRemoved += OnCameraRemoved;
+
+			AddCommandBindings();
+
+			// the menu, toolbar and sidebars are named like the settings that show them
+			m_settings.AddSettingChangedEvent("/Settings/MainWindow/*[contains(@title,'Visible')]", new SettingChangedEventHandler(OnVisibleChanged), true);
+			foreach (String part in new String[] { "Setup", "StructuredLight", "ShapeFusion" })
+			{
+				m_settings.SetBinding((DependencyObject)m_mainwnd.FindName("ActiveUIPart_" + part), System.Windows.Controls.MenuItem.IsCheckedProperty, "/Settings/ActiveUIPart/*[@title='" + part + "']/@value");
+			}
+
+			// Loaded handlers run in this order: 3D view, UI parts, then an update of the cameras
+			// known by then
+			m_mainwnd.Loaded += new RoutedEventHandler(OnLoaded1);
+			m_mainwnd.Loaded += new RoutedEventHandler(OnLoaded2);
+			m_mainwnd.Loaded += new RoutedEventHandler(OnLoadedAlreadyRunning);
+			m_mainwnd.StateChanged += new EventHandler(OnWindowStateChanged);
+			m_mainwnd.Closing += new CancelEventHandler(OnClosing);
+
+			m_trayIcon = new TrayIcon(m_mainwnd);
+			m_trayIcon.Visible = true;
+			m_versionUpdate = new VersionUpdate(m_mainwnd, m_notification, m_settings, m_lfd.regId);
+			m_versionUpdate.CheckVersion();
+
+			m_dispatcherTimer = new DispatcherTimer();
+			m_dispatcherTimer.Interval = TimeSpan.FromMilliseconds(100);
+			m_dispatcherTimer.Tick += new EventHandler(OnDispatcherTimer);
+			m_dispatcherTimer.Start();
+
+			m_mainwnd.WindowState = (WindowState)m_settingWindowState.Value;
+			m_mainwnd.Show();
+			if (m_takeScreenshotGUI != null)
+				StartScreenshotTimer();
+
+			// The window's messages run in this frame until m_keepRunning is cleared.
+			DispatcherFrame frame = new DispatcherFrame();
+			DispatcherTimer keepRunningCheck = new DispatcherTimer(TimeSpan.FromMilliseconds(100), DispatcherPriority.Background,
+				delegate { frame.Continue = m_keepRunning; }, m_mainwnd.Dispatcher);
+			Dispatcher.PushFrame(frame);
+			keepRunningCheck.Stop();
+
+			// an update accepted by StartAutoUpdate is downloaded and started now
+			m_versionUpdate.PerformVersionUpdate(m_language);
+		}
+
+		/// <summary>
+		/// The setting fields of this class (the others are read by the parts themselves).
+		/// </summary>
+		private void ReadSettings()
+		{
+			Settings s = m_settings;
+			m_isActive_HardwareSetup = s.GetScopeSetting("/Settings/ActiveUIPart/*[@title='Setup']");
+			m_isActive_StructuredLight = s.GetScopeSetting("/Settings/ActiveUIPart/*[@title='StructuredLight']");
+			m_isActive_ShapeFusion = s.GetScopeSetting("/Settings/ActiveUIPart/*[@title='ShapeFusion']");
+			m_isActive_ScanView = s.GetScopeSetting("/Settings/ViewForScanning/*[@title='IsActive']");
+			m_isActive_ShapeFusionView = s.GetScopeSetting("/Settings/ViewForShapeFusion/*[@title='IsActive']");
+			m_settingAutoView = s.GetScopeSetting("/Settings/View3D/*[@title='AutoView']");
+			m_settingEnableTexturing = s.GetScopeSetting("/Settings/SetupType/*[@title='EnableTexturing']");
+			m_settingAutoGrabTexture = s.GetScopeSetting("/Settings/Scan/*[@title='AutoGrabTexture']");
+			m_settingScanMode = s.GetAttributeSetting("/Settings/Scan/*[@title='ScanMode']");
+			m_settingSequenceMotionType = s.GetAttributeSetting("/Settings/Scan/*[@title='SequenceMotionType']");
+			m_settingAutoNextScan = s.GetScopeSetting("/Settings/Scan/*[@title='AutoNextScan']");
+			m_settingBackgroundRemovalEnabled = s.GetScopeSetting("/Settings/BackgroundRemoval/*[@title='BackgroundRemovalEnabled']");
+			m_settingExtendedView = s.GetScopeSetting("/Settings/StructuredLight/ResultFiltering/*[@title='ExtendedView']");
+			m_statusPrefix = s.GetAttributeSetting("/Settings/Scan/Status/*[@title='StatusPrefix']");
+			m_settingIsCurrentlyScanning = s.GetScopeSetting("/Settings/Scan/Status/*[@title='IsCurrentlyScanning']");
+			m_settingIsCurrentlyCalibrating = s.GetScopeSetting("/Settings/Scan/Status/*[@title='IsCurrentlyCalibrating']");
+			m_statusScanSequenceInProgress = s.GetScopeSetting("/Settings/Scan/Status/*[@title='IsScanSequenceInProgress']");
+			m_statusGrabberIsRunning = s.GetScopeSetting("/Settings/Cameras/Camera1/*[@title='GrabberIsRunning']");
+			m_settingTurntableConnected = s.GetScopeSetting("/Settings/SetupType/*[@title='TurntableConnected']");
+			m_settingTurntableInitActive = s.GetScopeSetting("/Settings/Turntable/*[@title='InitActive']");
+			m_settingTurntableInitProgress = s.GetValueSetting("/Settings/Turntable/*[@title='InitProgress']");
+			m_settingTurntableNumberOfScans = s.GetNodeSetting("/Settings/Turntable/*[@title='NumberOfScans']");
+			m_settingTurntableTotalScanAngle = s.GetNodeSetting("/Settings/Turntable/*[@title='TotalScanAngle']");
+			m_settingTurntableRotationAngleText = s.GetAttributeSetting("/Settings/Turntable/*[@title='RotationAngleText']");
+			m_settingTurntableRotationAngle = s.GetValueSetting("/Settings/Turntable/*[@title='RotationAngle']");
+			m_settingTurntableTilted = s.GetScopeSetting("/Settings/Turntable/*[@title='Tilted']");
+			m_settingTurntableTiltAvailable = s.GetScopeSetting("/Settings/Turntable/*[@title='TiltAvailable']");
+			m_settingCanSave = s.GetScopeSetting("/Settings/Licensing/*[@title='CanSave']");
+			m_settingWindowState = s.GetNodeSetting("/Settings/MainWindow/*[@title='WindowState']");
+			m_settingPreventProcessorIdleState = s.GetScopeSetting("/Settings/Cameras/*[@title='PreventProcessorIdleState']");
+			m_settingLeftSidebarVisible = s.GetScopeSetting("/Settings/MainWindow/*[@title='LeftSidebarVisible']");
+			m_settingRightSidebarVisible = s.GetScopeSetting("/Settings/MainWindow/*[@title='RightSidebarVisible']");
+			m_settingTopMenuVisible = s.GetScopeSetting("/Settings/MainWindow/*[@title='TopMenuVisible']");
+			m_settingToolbarVisible = s.GetScopeSetting("/Settings/MainWindow/*[@title='ToolbarVisible']");
+			m_settingProjectDir = s.GetAttributeSetting("/Settings/Project/*[@title='ProjectDir']");
+			m_settingProjectName = s.GetAttributeSetting("/Settings/Project/*[@title='ProjectName']");
+			m_settingUseSingleProjectFile = s.GetScopeSetting("/Settings/Project/*[@title='UseSingleProjectFile']");
+			m_settingProjectHasUnsavedChanges = s.GetScopeSetting("/Settings/Project/*[@title='ProjectHasUnsavedChanges']");
+		}
+
+		/// <summary>
+		/// The Reg.ID is made of the expected product and this machine's name; the licence file
+		/// lies in the program folder. m_lfd exists before the file is read, so that a failure
+		/// can be noted in it.
+		/// </summary>
+		private void ReadLicense()
+		{
+			ExpectedProduct product = new ExpectedProduct();
+			product.SetD5P();
+			byte[] hash = System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(Environment.MachineName + product.RegID_salt));
+			String regId = String.Format("{0}-{1}-{2:D10}", product.Name3, product.Version1, BitConverter.ToUInt32(hash, 0));
+			m_lfd = new LicensedFunctionsData(regId);
+			ReadLicenseFile(AppDomain.CurrentDomain.BaseDirectory + product.LicenseFilename, regId);
+			m_settingCanSave.Value = m_lfd.isOk;
+		}
+
+		private void AddCommandBinding(String commandName, ExecutedRoutedEventHandler executed, CanExecuteRoutedEventHandler canExecute)
+		{
+			m_mainwnd.CommandBindings.Add(new CommandBinding((RoutedCommand)m_mainwnd.FindResource(commandName), executed, canExecute));
+		}
+
+		private void AddCommandBindings()
+		{
+			AddCommandBinding("CloseIXMELIX", CloseIXMELIX, null);
+			AddCommandBinding("ShowMenus", ShowMenus, null);
+			AddCommandBinding("HideMenus", HideMenus, null);
+			AddCommandBinding("GetHelp", GetHelp, null);
+			AddCommandBinding("RestoreNumericUpDownValue", RestoreNumericUpDownValue, null);
+			AddCommandBinding("ClearProject", ClearProject, null);
+			AddCommandBinding("LoadProject", LoadProject, null);
+			AddCommandBinding("SaveProject", SaveProject, CanSaveProject);
+			AddCommandBinding("SaveProjectAs", SaveProjectAs, null);
+			AddCommandBinding("OpenAdvancedSettings", OpenAdvancedSettings, null);
+			AddCommandBinding("StartAutoUpdate", StartAutoUpdate, null);
+			AddCommandBinding("OpenWebPage", OpenWebPage, null);
+			AddCommandBinding("StartProcessAbs", StartProcessAbs, null);
+			AddCommandBinding("StartProcessRel", StartProcessRel, null);
+			AddCommandBinding("ShowThirdPartyLicenses", ShowThirdPartyLicenses, null);
+			AddCommandBinding("TakeScreenshot", TakeScreenshot, null);
+			AddCommandBinding("StopTools", StopTools, null);
+			AddCommandBinding("SelectTool", SelectTool, null);
+			AddCommandBinding("ShowInfoDialog", ShowInfoDialog, null);
+			AddCommandBinding("ShowLicenseInfo", ShowLicenseInfo, null);
+			AddCommandBinding("SetLanguage", SetLanguage, null);
+			AddCommandBinding("ScanErase", ScanErase, null);
+			AddCommandBinding("EraseTexture", EraseTexture, null);
+			AddCommandBinding("ScanAddToFusion", ScanAddToFusion, null);
+			AddCommandBinding("StartScan", StartScan, CanStartScan);
+			AddCommandBinding("AddCalibrationView", AddCalibrationView, null);
+			AddCommandBinding("CalibrateCamera", CalibrateCamera, null);
+			AddCommandBinding("RecalibrateProjector", RecalibrateProjector, CanRecalibrateProjector);
+			AddCommandBinding("AcceptLicenseAgreement", AcceptLicenseAgreement, null);
+		}
+
+		/// <summary>
+		/// Shows or hides the element named like the changed MainWindow setting.
+		/// </summary>
+		private void OnVisibleChanged(object sender, SettingChangedEventArgs e)
+		{
+			UIElement element = m_mainwnd.FindName(e.title) as UIElement;
+			if (element != null)
+				element.Visibility = (e.value.ToLowerInvariant() == "true") ? Visibility.Visible : Visibility.Collapsed;
+		}
+
+		/// <summary>
+		/// Closing the window goes the way of the CloseIXMELIX command; the window really closes
+		/// only after the loop has ended.
+		/// </summary>
+		private void OnClosing(object sender, CancelEventArgs e)
+		{
+			if (m_keepRunning)
+			{
+				e.Cancel = true;
+				GUI.NativeMethods.SendCommand(m_mainwnd, "CloseIXMELIX");
+			}
+		}
+
+		/// <summary>
+		/// Saves the user settings, disposes the parts and destroys the native objects.
+		/// </summary>
+		unsafe private void ReleaseResources()
+		{
+			m_keepRunning = false;
+			m_dispatcherTimer?.Stop();
+			m_settings?.SaveUserSettings();
+			m_trayIcon?.Dispose();
+			m_versionUpdate?.Dispose();
+			m_scanView?.Dispose();
+			m_structuredLightUI?.Dispose();
+			m_shapeFusionUI?.Dispose();
+			m_progressManager?.Dispose();
+			m_slPatternWindow?.Close();
+			m_mainwnd?.Close();
+			UpdateTurntablePlugin(false);
+			if (m_sls != null)
+				StructuredLightScanner.Destroy(m_sls);
+			m_sls = null;
+			if (m_hwSetup != null)
+				HardwareSetup.Destroy(m_hwSetup);
+			m_hwSetup = null;
+			m_crashDetector?.Dispose();
+		}
+		#endregion
+
 		#region private methods
 		private void AddHardwareProfileEntry(String title, String product, bool camPropertiesLocked)
 		{
@@ -469,6 +721,7 @@ namespace IXMELIX
 			m_cameraUI2 = cameraUI2;
 			m_hwSetupUI = new HwSetupUI(m_mainwnd, m_settings, m_notification, cameraUI2, m_slPatternWindow, m_sls, m_hwSetup, m_progressManager, m_sysListener);
 			m_shapeFusionUI = new MeasureUI(m_mainwnd, m_settings, m_progressManager, m_notification, m_v3dView);
+			m_shapeFusionUI.Initialize();
 
 			// check this before updating license data to make it non-clickable on elements other than view controls in license trial
 			m_isActive_ScanView.Value = true;
@@ -1385,6 +1638,458 @@ namespace IXMELIX
 				m_progressManager.CancellationPending = true;
 			}
 		}
+
+		/// <summary>
+		/// Loads the project given on the command line, otherwise the one the user picks. The
+		/// current project is cleared first (after asking about unsaved changes).
+		/// </summary>
+		private void LoadProject(object sender, ExecutedRoutedEventArgs e)
+		{
+			String pname = m_projectToBeLoaded;
+			m_projectToBeLoaded = null;
+			if (String.IsNullOrEmpty(pname))
+			{
+				System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
+				if (!String.IsNullOrEmpty(m_settingProjectDir.Value))
+				{
+					openFileDialog.InitialDirectory = m_settingProjectDir.Value;
+				}
+				openFileDialog.Title = "_l10n_Project_BnLoad_Text_n01l_".Localize(m_mainwnd.Resources);
+				openFileDialog.Filter = "IXVEVO 3D Scan Project File (*.hp3dscanproj)|*.hp3dscanproj";
+				if (DialogResult.OK != openFileDialog.ShowDialog())
+					return;
+				pname = openFileDialog.FileName;
+			}
+
+			if (!ClearProject("_l10n_Project_BnLoad_Text_n01l_"))
+				return;
+
+			m_settingProjectDir.Value = Path.GetDirectoryName(pname);
+			m_settingProjectName.Value = Path.GetFileNameWithoutExtension(pname);
+			Console.WriteLine("Loading project {0}...", pname);
+			m_statusBarField1.Text = "_l10n_Project_Load_Status_n01l_".Localize(m_mainwnd.Resources);
+			m_progressManager.StartProgressCout(new DoWorkEventHandler(LoadProject_DoWork), pname, 62, 1, false, new RunWorkerCompletedEventHandler(LoadProject_AfterWork));
+		}
+
+		/// <summary>
+		/// A project that failed to load has no name, so Save does not overwrite its file.
+		/// </summary>
+		private void LoadProject_AfterWork(object sender, RunWorkerCompletedEventArgs e)
+		{
+			SetStatusText("");
+			if (e.Error != null || m_progressManager.Result != (int)ixmelix.ErrorCode.OK)
+			{
+				m_settingProjectName.Value = "";
+				m_notification.Show("_l10n_Error_Load_n01l_", "_l10n_Title_Load_n01l_", Notification.Type.Error);
+			}
+		}
+
+		/// <summary>
+		/// This runs on the progress worker; the argument is the full file name.
+		/// </summary>
+		private void SaveProject_DoWork(object sender, DoWorkEventArgs e)
+		{
+			m_progressManager.Result = (int)m_shapeFusionUI.Project_SaveToFile((String)e.Argument);
+		}
+
+		private void SaveProject_AfterWork(object sender, RunWorkerCompletedEventArgs e)
+		{
+			SetStatusText("");
+			if (e.Error != null || m_progressManager.Result != (int)ixmelix.ErrorCode.OK)
+			{
+				m_notification.Show("_l10n_Error_Save_n01l_", "_l10n_Title_Save_n01l_", Notification.Type.Error);
+			}
+		}
+
+		/// <summary>
+		/// Reads the licence file again (timer of OnLoaded2) and hands the result to the parts
+		/// that check it.
+		/// </summary>
+		private void CP_CLV(object sender, EventArgs e)
+		{
+			ReadLicense();
+			m_shapeFusionUI.SetLicenseData(m_lfd);
+		}
+
+		private void ShowUpgrader(object sender, ExecutedRoutedEventArgs e)
+		{
+			OpenWebPage("http://www.ixvevo.example/license?regid=" + m_lfd.regId);
+		}
+
+		/// <summary>
+		/// A failure to start is logged, not thrown, as in OpenWebPage.
+		/// </summary>
+		private void StartProcess(String file, String args)
+		{
+			try
+			{
+				Process.Start(file, args);
+			}
+			catch (Exception ex)
+			{
+				Console.WriteLine(ex.Message);
+				Console.WriteLine(file);
+			}
+		}
+
+		/// <summary>
+		/// Walks up the visual tree (the logical tree where there is no visual parent) to the
+		/// window that holds the element; null when there is none.
+		/// </summary>
+		private static Window FindAncesterWindow(DependencyObject element)
+		{
+			while (element != null && !(element is Window))
+			{
+				DependencyObject parent = (element is Visual) ? VisualTreeHelper.GetParent(element) : null;
+				element = parent ?? LogicalTreeHelper.GetParent(element);
+			}
+			return element as Window;
+		}
+
+		/// <summary>
+		/// Creates or destroys the turntable motor. InitActive and InitProgress show the
+		/// initialization while the motor is created.
+		/// </summary>
+		unsafe private void UpdateTurntablePlugin(bool enable)
+		{
+			if (enable && m_turntable == null)
+			{
+				m_settingTurntableInitActive.Value = true;
+				m_settingTurntableInitProgress.Value = 0;
+				m_turntableInitStartTime = DateTime.Now.Ticks;
+				m_turntable = IMotor.Create();
+				m_turntableInitEndTime = DateTime.Now.Ticks;
+				Console.WriteLine("Turntable initialized in {0} ms.", (m_turntableInitEndTime - m_turntableInitStartTime) / TimeSpan.TicksPerMillisecond);
+				m_settingTurntableInitProgress.Value = 1;
+				m_settingTurntableInitActive.Value = false;
+			}
+			else if (!enable && m_turntable != null)
+			{
+				IMotor.Destroy(m_turntable);
+				m_turntable = null;
+			}
+		}
+
+		private void ReconnectTurntable()
+		{
+			UpdateTurntablePlugin(false);
+			UpdateTurntablePlugin(true);
+		}
+
+		/// <summary>
+		/// Tilting is kept only where the turntable offers it; the motor restarts for the new
+		/// position.
+		/// </summary>
+		private void OnTurntableTiltedChanged(object sender, SettingChangedEventArgs e)
+		{
+			if (m_settingTurntableTilted.Value && !m_settingTurntableTiltAvailable.Value)
+			{
+				m_settingTurntableTilted.Value = false;
+			}
+			else if (m_settingTurntableConnected.Value)
+			{
+				ReconnectTurntable();
+			}
+		}
+
+		/// <summary>
+		/// The one structured light scanner serves every product: the product is noted in the
+		/// settings and the scanner handed to the structured light part once it exists.
+		/// </summary>
+		unsafe private void SelectStructuredLightScannerBaseOnProductName(String product)
+		{
+			AttributeSetting productSetting = m_settings.GetAttributeSetting("/Settings/HardwareSetup/*[@title='Product']");
+			if (productSetting.Value != product)
+				productSetting.Value = product;
+
+			StructuredLightUI structuredLightUI = m_structuredLightUI;
+			if (structuredLightUI != null)
+				structuredLightUI.SetStructuredLightScanner(m_sls);
+		}
+
+		/// <summary>
+		/// The scan state machine does the scan (OnTimerScan).
+		/// </summary>
+		private void StartScan(object sender, ExecutedRoutedEventArgs e)
+		{
+			m_stateMachine.CurrentScanStatus = ScanStatus.Start;
+		}
+
+		/// <summary>
+		/// After the wait, the region (relative to the window's client area) is saved as PNG and
+		/// the program closes when asked to.
+		/// </summary>
+		private void StartScreenshotTimer()
+		{
+			DispatcherTimer timer = new DispatcherTimer();
+			timer.Interval = TimeSpan.FromSeconds(m_takeScreenshotGUI.WaitTime);
+			timer.Tick += delegate
+			{
+				timer.Stop();
+				try
+				{
+					System.Windows.Point origin = m_mainwnd.PointToScreen(new System.Windows.Point(0, 0));
+					System.Drawing.Rectangle roi = m_takeScreenshotGUI.Roi;
+					using (Bitmap bitmap = new Bitmap(roi.Width, roi.Height))
+					{
+						using (Graphics graphics = Graphics.FromImage(bitmap))
+						{
+							graphics.CopyFromScreen((int)origin.X + roi.X, (int)origin.Y + roi.Y, 0, 0, roi.Size);
+						}
+						bitmap.Save(m_takeScreenshotGUI.Filename, ImageFormat.Png);
+					}
+				}
+				catch (Exception ex)
+				{
+					Console.WriteLine("Screenshot failed: " + ex.Message);
+				}
+				if (m_takeScreenshotGUI.IsAutoClose)
+					m_mainwnd.Close();
+			};
+			timer.Start();
+		}
+		#endregion
+
+		#region state machines
+		/// <summary>
+		/// Every 100 ms: advances the three state machines, moves the progress bar and lets the
+		/// parts poll. Nothing runs before the parts exist (OnLoaded2), nor again while a tick is
+		/// still running (a message shown from a tick lets the timer fire meanwhile).
+		/// </summary>
+		private void OnDispatcherTimer(object sender, EventArgs e)
+		{
+			if (m_structuredLightUI == null || m_isInTimer)
+				return;
+			m_isInTimer = true;
+			try
+			{
+				OnTimerCalib();
+				OnTimerScan();
+				OnTimerAddFlatPlateView();
+				m_progressManager.UpdateProgressBar();
+				m_structuredLightUI.OnTimer();
+				m_hwSetupUI.OnTimer();
+			}
+			finally
+			{
+				m_isInTimer = false;
+			}
+		}
+
+		private void StartWait(long milliseconds)
+		{
+			m_stateMachine.WaitTime = milliseconds;
+			m_stateMachine.Timer.Restart();
+		}
+
+		private bool IsWaitOver()
+		{
+			return m_stateMachine.Timer.ElapsedMilliseconds >= m_stateMachine.WaitTime;
+		}
+
+		private void SetStatusTextDone(bool cancelled)
+		{
+			SetStatusText(cancelled ? "_l10n_Status_Cancelled_n01l_" : "_l10n_Status_Done_n01l_");
+		}
+
+		/// <summary>
+		/// Cameras first, then the projector, each after a short wait. The projector calibration
+		/// ends in OnProjCalibDone. The scan state machine also uses ProjCalib for a projector
+		/// recalibration.
+		/// </summary>
+		private void OnTimerCalib()
+		{
+			StateMachine sm = m_stateMachine;
+			switch (sm.CurrentCalibStatus)
+			{
+				case CalibStatus.StartCalib:
+					m_progressManager.CancellationPending = false;
+					m_settingIsCurrentlyCalibrating.Value = true;
+					m_settingIsCurrentlyScanning.Value = true;
+					SetStatusText("_l10n_Status_CalibratingCameras_n01l_");
+					StartWait(500);
+					sm.CurrentCalibStatus = CalibStatus.WaitBeforeCamCalib;
+					break;
+				case CalibStatus.WaitBeforeCamCalib:
+					if (IsWaitOver())
+						sm.CurrentCalibStatus = CalibStatus.CamCalib;
+					break;
+				case CalibStatus.CamCalib:
+					sm.CurrentCalibStatus = m_hwSetupUI.CalibrateCameras() ? CalibStatus.CamCalibDone : CalibStatus.Cancel;
+					break;
+				case CalibStatus.CamCalibDone:
+					StartWait(500);
+					sm.CurrentCalibStatus = CalibStatus.WaitBeforeProjCalib;
+					break;
+				case CalibStatus.WaitBeforeProjCalib:
+					if (IsWaitOver())
+					{
+						SetStatusText("_l10n_Status_CalibratingProjector_n01l_");
+						sm.CurrentCalibStatus = CalibStatus.ProjCalib;
+						m_structuredLightUI.CalibrateProjector(this, null);
+					}
+					break;
+				case CalibStatus.ProjCalibDone:
+					sm.CurrentCalibStatus = CalibStatus.AllDone;
+					break;
+				case CalibStatus.AllDone:
+				case CalibStatus.Cancel:
+					m_settingIsCurrentlyCalibrating.Value = false;
+					m_settingIsCurrentlyScanning.Value = false;
+					SetStatusTextDone(sm.CurrentCalibStatus == CalibStatus.Cancel);
+					sm.CurrentCalibStatus = CalibStatus.Idle;
+					break;
+			}
+
+			// a cancel from the progress manager ends a running calibration
+			if (sm.CurrentCalibStatus > CalibStatus.StartCalib && sm.CurrentCalibStatus < CalibStatus.ProjCalibDone && m_progressManager.CancellationPending)
+				sm.CurrentCalibStatus = CalibStatus.Cancel;
+		}
+
+		/// <summary>
+		/// One scan; in turntable mode NumberOfScans scans, each added to the fusion before the
+		/// turntable turns to the next view. A requested projector recalibration runs before each
+		/// scan.
+		/// </summary>
+		unsafe private void OnTimerScan()
+		{
+			StateMachine sm = m_stateMachine;
+			switch (sm.CurrentScanStatus)
+			{
+				case ScanStatus.Start:
+					m_progressManager.CancellationPending = false;
+					m_settingIsCurrentlyScanning.Value = true;
+					if (m_settingScanMode.Value == "turntable")
+					{
+						sm.NumTurnsToGo = m_settingTurntableNumberOfScans.Value;
+						sm.SequenceMeshIDs.Clear();
+						m_settingTurntableRotationAngle.Value = GetTurntableRotationAngle(m_settingTurntableTotalScanAngle.Value, sm.NumTurnsToGo);
+						m_statusScanSequenceInProgress.Value = true;
+						m_progressManager.StartSession(sm.NumTurnsToGo, true);
+					}
+					sm.CurrentScanStatus = ScanStatus.StartScanning;
+					break;
+				case ScanStatus.StartScanning:
+					if (m_structuredLightUI.IsProjectorRecalibrationRequested())
+					{
+						// the calibration state machine waits in ProjCalib for OnProjCalibDone
+						SetStatusText("_l10n_Status_CalibratingProjector_n01l_");
+						sm.CurrentCalibStatus = CalibStatus.ProjCalib;
+						sm.CurrentScanStatus = ScanStatus.StartScanning2;
+						m_structuredLightUI.CalibrateProjector(this, null);
+					}
+					else
+					{
+						sm.CurrentScanStatus = ScanStatus.StartScanning3;
+					}
+					break;
+				case ScanStatus.StartScanning2:
+					// the calibration state machine reaches AllDone on success, Idle otherwise
+					if (sm.CurrentCalibStatus == CalibStatus.AllDone)
+						sm.CurrentScanStatus = ScanStatus.StartScanning3;
+					else if (sm.CurrentCalibStatus == CalibStatus.Idle)
+						sm.CurrentScanStatus = ScanStatus.Cancel;
+					break;
+				case ScanStatus.StartScanning3:
+					m_settingIsCurrentlyScanning.Value = true;
+					SetStatusText("_l10n_Status_Scanning_n01l_");
+					sm.CurrentScanStatus = ScanStatus.Scanning;
+					m_structuredLightUI.StartScan();
+					break;
+				case ScanStatus.ScanningDone:
+					sm.CurrentScanStatus = (m_settingScanMode.Value == "turntable") ? ScanStatus.StartTurntable : ScanStatus.AllDone;
+					break;
+				case ScanStatus.StartTurntable:
+					sm.NumTurnsToGo--;
+					m_progressManager.NextSessionBlock();
+					sm.CurrentScanStatus = ScanStatus.AddToList;
+					break;
+				case ScanStatus.AddToList:
+					m_structuredLightUI.ScanAddToFusion(this, null);
+					sm.SequenceMeshIDs.Add(m_shapeFusionUI.Project_GetObjectCount() - 1);
+					if (sm.NumTurnsToGo > 0 && m_turntable != null)
+					{
+						SetStatusText("_l10n_Status_RotatingTurntable_n01l_");
+						m_turntable->rotate(m_settingTurntableRotationAngle.Value);
+						// the object comes to rest before the next scan
+						StartWait(1000);
+						sm.CurrentScanStatus = ScanStatus.RotatingTurntable;
+					}
+					else
+					{
+						sm.CurrentScanStatus = ScanStatus.TurntableDone;
+					}
+					break;
+				case ScanStatus.RotatingTurntable:
+					if (IsWaitOver())
+						sm.CurrentScanStatus = ScanStatus.StartScanning;
+					break;
+				case ScanStatus.TurntableDone:
+					EndScanSequence();
+					sm.CurrentScanStatus = ScanStatus.AllDone;
+					break;
+				case ScanStatus.AllDone:
+				case ScanStatus.Cancel:
+					// a single scan of a "sequence" mode sequence leaves the sequence running
+					if (sm.CurrentScanStatus == ScanStatus.Cancel)
+						EndScanSequence();
+					m_settingIsCurrentlyScanning.Value = false;
+					SetStatusTextDone(sm.CurrentScanStatus == ScanStatus.Cancel);
+					sm.CurrentScanStatus = ScanStatus.Idle;
+					break;
+			}
+
+			// a cancel from the progress manager ends a running scan or sequence
+			if (sm.CurrentScanStatus > ScanStatus.Start && sm.CurrentScanStatus < ScanStatus.TurntableDone && m_progressManager.CancellationPending)
+				sm.CurrentScanStatus = ScanStatus.Cancel;
+		}
+
+		/// <summary>
+		/// Ends a running scan sequence; when its scans call for it, the user is told and the
+		/// projector recalibration is requested for the next scan.
+		/// </summary>
+		private void EndScanSequence()
+		{
+			if (!m_statusScanSequenceInProgress.Value)
+				return;
+
+			m_statusScanSequenceInProgress.Value = false;
+			if (m_progressManager.IsSessionRunning)
+				m_progressManager.StopSession();
+			if (m_structuredLightUI.NeedRecalibation())
+			{
+				m_notification.Show("_l10n_Warning_RecalibrationNeeded_n01l_", "_l10n_Title_StructuredLightScanning_n01l_", Notification.Type.Warning);
+				m_structuredLightUI.RequestProjectorRecalibration();
+			}
+		}
+
+		/// <summary>
+		/// Captures one flat-plate calibration view after a short wait.
+		/// </summary>
+		private void OnTimerAddFlatPlateView()
+		{
+			StateMachine sm = m_stateMachine;
+			switch (sm.CurrentAddFlatPlateViewStatus)
+			{
+				case AddFlatPlateViewStatus.Start:
+					SetStatusText("_l10n_Status_CapturingCalibrationView_n01l_");
+					StartWait(500);
+					sm.CurrentAddFlatPlateViewStatus = AddFlatPlateViewStatus.WaitBeforeCapture;
+					break;
+				case AddFlatPlateViewStatus.WaitBeforeCapture:
+					if (IsWaitOver())
+						sm.CurrentAddFlatPlateViewStatus = AddFlatPlateViewStatus.Capture;
+					break;
+				case AddFlatPlateViewStatus.Capture:
+					sm.CurrentAddFlatPlateViewStatus = m_hwSetupUI.CaptureFlatPlateView() ? AddFlatPlateViewStatus.AllDone : AddFlatPlateViewStatus.Cancel;
+					break;
+				case AddFlatPlateViewStatus.AllDone:
+				case AddFlatPlateViewStatus.Cancel:
+					SetStatusTextDone(sm.CurrentAddFlatPlateViewStatus == AddFlatPlateViewStatus.Cancel);
+					sm.CurrentAddFlatPlateViewStatus = AddFlatPlateViewStatus.Idle;
+					break;
+			}
+		}
 		#endregion
 
 		#region IDisposable
@@ -1443,6 +2148,7 @@ namespace IXMELIX
 		private LicensedFunctionsData m_lfd;
 		private System.Windows.Threading.DispatcherTimer m_dispatcherTimer;
 		private bool m_keepRunning;
+		private bool m_isInTimer;
 		private BoolSetting m_isActive_HardwareSetup;
 		private BoolSetting m_isActive_StructuredLight;
 		private BoolSetting m_isActive_ShapeFusion;
