@@ -6,5 +6,6 @@ namespace ixmelix
 	{
 		OK,
 		ScanFailed,
+		ProjectFileError,
 	}
 }

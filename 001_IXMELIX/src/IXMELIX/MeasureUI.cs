@@ -15,8 +15,6 @@ namespace IXMELIX
     using System.Windows.Input;
     using GUI;
     using surf;
-    using surf.render;
-    using surf.render.extensions;
 
     internal unsafe partial class MeasureUI : ShapeFusionUI
     {
@@ -1333,6 +1331,213 @@ namespace IXMELIX
                     surf.Measure.SetReferenceIndex(measure, -1);
                 }
             }
+        }
+
+        /// <summary>
+        /// The engine is a Measure, which is also the ShapeFusion of the base class.
+        /// </summary>
+        protected override ShapeFusion* CreateShapeFusion()
+        {
+            m_measure = surf.Measure.Create();
+            return (ShapeFusion*)m_measure;
+        }
+
+        /// <summary>
+        /// The stand-in engine places markers and A-B distances at once, so no picking tool is
+        /// left running to stop.
+        /// </summary>
+        protected void StopMeasureTools()
+        {
+        }
+
+        /// <summary>
+        /// Runs on the progress worker with the current tolerance. A cancelled or impossible
+        /// comparison sets Result to -1; a result switches the colour bar on.
+        /// </summary>
+        protected void Compare_DoWork(object sender, DoWorkEventArgs e)
+        {
+            string mode = m_settingCompareMode.Value;
+            surf.Measure.SetComparisonTolerance(m_measure, m_settingComparisonTolerance.Value);
+            string result = surf.Measure.Compare(m_measure, (mode == "ScanToReference") ? 0 : (mode == "ReferenceToScan") ? 1 : 2,
+                m_settingReferenceSphereRadius.Value, m_progressManager.SetProgress);
+            if (result == null)
+            {
+                m_progressManager.Result = -1;
+            }
+            else
+            {
+                m_mainwnd.Dispatcher.Invoke(new Action(delegate { m_settingShowColorBar.Value = true; }));
+            }
+            e.Result = result;
+        }
+
+        /// <summary>
+        /// The one selected scan becomes the reference for the parameter "Reference", else the
+        /// test object.
+        /// </summary>
+        protected void SetComparisonObject(object sender, ExecutedRoutedEventArgs e)
+        {
+            int index = m_scanList.SelectedIndex;
+            int id = ShapeFusion.GetShapeId((ShapeFusion*)m_measure, index);
+            string name = ShapeFusion.GetShapeName((ShapeFusion*)m_measure, index);
+            if (e.Parameter.ToString() == "Reference")
+            {
+                surf.Measure.SetReferenceIndex(m_measure, id);
+                UpdateReferenceObjectUI(name);
+            }
+            else
+            {
+                surf.Measure.SetTestIndex(m_measure, id);
+                UpdateTestObjectUI(name);
+            }
+        }
+
+        protected void CanDeleteReferenceMarkers(object sender, CanExecuteRoutedEventArgs e)
+        {
+            SyncMeasureData();
+            e.CanExecute = m_settingReferenceMarkersSelected.Value;
+        }
+
+        protected void CanUpdateReferenceMarkers(object sender, CanExecuteRoutedEventArgs e)
+        {
+            SyncMeasureData();
+            e.CanExecute = m_xmlReferenceMarkers_Provider.Document.FirstChild.HasChildNodes && surf.Measure.GetReferenceIndex(m_measure) >= 0;
+        }
+
+        protected void CanAddDistanceAB(object sender, CanExecuteRoutedEventArgs e)
+        {
+            SyncMeasureData();
+            e.CanExecute = Project_GetObjectCount() > 0;
+        }
+
+        protected void CanDeleteDistancesAB(object sender, CanExecuteRoutedEventArgs e)
+        {
+            SyncMeasureData();
+            e.CanExecute = m_settingDistancesSelectedAB.Value;
+        }
+
+        /// <summary>
+        /// Brings the marker and distance lists, their selection and the visibility of test and
+        /// reference object in line with the engine. WPF queries the CanExecute handlers above
+        /// after input, and each runs this.
+        /// </summary>
+        private void SyncMeasureData()
+        {
+            int version = surf.Measure.GetReferenceMarkersVersion(m_measure);
+            if (version != m_referenceMarkers_Version)
+            {
+                m_referenceMarkers_Version = version;
+                FillMeasureData(m_xmlReferenceMarkers_Provider, "Marker", surf.Measure.GetReferenceMarkers(m_measure));
+            }
+            version = surf.Measure.GetDistancesABVersion(m_measure);
+            if (version != m_distancesAB_Version)
+            {
+                m_distancesAB_Version = version;
+                FillMeasureData(m_xmlDistancesAB_Provider, "Distance", surf.Measure.GetDistancesAB(m_measure));
+            }
+            bool[] selected = SyncSelection(m_xmlReferenceMarkers_Provider, m_settingReferenceMarkersSelected, ref m_syncReferenceMarkersSelected);
+            for (int i = 0; i < selected.Length; i++)
+            {
+                surf.Measure.SelectReferenceMarker(m_measure, i, selected[i]);
+            }
+            selected = SyncSelection(m_xmlDistancesAB_Provider, m_settingDistancesSelectedAB, ref m_syncDistancesSelectedAB);
+            for (int i = 0; i < selected.Length; i++)
+            {
+                surf.Measure.SelectDistanceAB(m_measure, i, selected[i]);
+            }
+            SyncObjectVisible(surf.Measure.GetTestIndex(m_measure), m_settingTestObjectVisible, ref m_syncTestObjectVisible);
+            SyncObjectVisible(surf.Measure.GetReferenceIndex(m_measure), m_settingReferenceObjectVisible, ref m_syncReferenceObjectVisible);
+        }
+
+        /// <summary>
+        /// Refills the root of a data provider: per marker its x, y, z; per distance B - A and its
+        /// length. Items are numbered from 1 and unselected.
+        /// </summary>
+        private static void FillMeasureData(XmlDataProvider provider, string tag, float[][] items)
+        {
+            System.Xml.XmlNode root = provider.Document.FirstChild;
+            root.RemoveAll();
+            for (int i = 0; i < items.Length; i++)
+            {
+                float[] p = items[i];
+                float[] v = (p.Length == 3) ? p : new float[] { p[3] - p[0], p[4] - p[1], p[5] - p[2] };
+                System.Xml.XmlElement item = provider.Document.CreateElement(tag);
+                item.SetAttribute("name", (i + 1).ToString());
+                item.SetAttribute("x", v[0].ToString("0.000"));
+                item.SetAttribute("y", v[1].ToString("0.000"));
+                item.SetAttribute("z", v[2].ToString("0.000"));
+                if (p.Length == 6)
+                {
+                    item.SetAttribute("distance", Math.Sqrt(v[0] * v[0] + v[1] * v[1] + v[2] * v[2]).ToString("0.000"));
+                }
+                item.SetAttribute("selected", "False");
+                root.AppendChild(item);
+            }
+        }
+
+        /// <summary>
+        /// Reads the items' "selected" attributes (bound to the list selection) and syncs the
+        /// "something selected" setting with them: when the setting was changed, all items
+        /// follow it. Returns each item's selection.
+        /// </summary>
+        private static bool[] SyncSelection(XmlDataProvider provider, BoolSetting setting, ref bool synced)
+        {
+            System.Xml.XmlNodeList items = provider.Document.FirstChild.ChildNodes;
+            bool[] selected = new bool[items.Count];
+            bool any = false;
+            for (int i = 0; i < selected.Length; i++)
+            {
+                selected[i] = ((System.Xml.XmlElement)items[i]).GetAttribute("selected") == "True";
+                any |= selected[i];
+            }
+            bool state = SyncSetting(setting, ref synced, any);
+            if (state != any)
+            {
+                for (int i = 0; i < selected.Length; i++)
+                {
+                    ((System.Xml.XmlElement)items[i]).SetAttribute("selected", state.ToString());
+                    selected[i] = state;
+                }
+            }
+            return selected;
+        }
+
+        /// <summary>
+        /// The visibility setting of the test or reference object and the object's visibility in
+        /// the scan list follow each other.
+        /// </summary>
+        private void SyncObjectVisible(int id, BoolSetting setting, ref bool synced)
+        {
+            int index = ShapeFusion.GetShapeIndex((ShapeFusion*)m_measure, id);
+            if (index < 0)
+            {
+                synced = setting.Value;
+                return;
+            }
+            bool visible = ShapeFusion.IsShapeVisible((ShapeFusion*)m_measure, index);
+            if (SyncSetting(setting, ref synced, visible) != visible)
+            {
+                ScanList_SetVisibility(new int[] { index }, !visible);
+            }
+        }
+
+        /// <summary>
+        /// Two-way sync of a setting and a state: synced holds the value both had at the last
+        /// sync, so the one that differs from it has changed and the other follows. Returns the
+        /// state to apply.
+        /// </summary>
+        private static bool SyncSetting(BoolSetting setting, ref bool synced, bool state)
+        {
+            if (setting.Value != synced)
+            {
+                state = setting.Value;
+            }
+            else if (state != synced)
+            {
+                setting.Value = state;
+            }
+            synced = state;
+            return state;
         }
     }
 }
