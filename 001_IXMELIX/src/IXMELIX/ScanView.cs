@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 
-using DataX;
 using v3d;
 
 
@@ -264,6 +263,113 @@ namespace IXMELIX
         protected void WhiteBalanceChanged(object sender, SettingChangedEventArgs e)
         {
             ShowScan(false, true); //false=no autoadjust cam
+        }
+
+        /// <summary>
+        /// Builds the scan scene in the 3D view (view mode 1): the scanned object with its texture,
+        /// the camera image view (live), the texture view and the event listener.
+        /// </summary>
+        private unsafe void CreateScene()
+        {
+            m_scene = v3d.ExtendedScene.Create(m_v3dView.GetClientWnd(), 1);
+            m_geoScannedObject = v3d.Geo.Create(m_scene);
+            m_texture = v3d.Texture.Create(m_settingTextureSizeX.Value, m_settingTextureSizeY.Value);
+            m_cameraImageView = v3d.CameraView.Create(m_scene);
+            m_textureView = v3d.CameraView.Create(m_scene);
+            m_v3dEventListener = v3d.IEventListener.Create(m_scene);
+        }
+
+        /// <summary>
+        /// Shows the current scan of the structured light UI, with its texture while textures are
+        /// shown. whiteBalance scales the texture so that its brightest pixel is white.
+        /// </summary>
+        public unsafe void ShowScan([MarshalAs(UnmanagedType.U1)] bool autoAdjustCamera, [MarshalAs(UnmanagedType.U1)] bool whiteBalance)
+        {
+            m_geoScannedObject->setPoints(m_structuredLightUI.GetScanPoints());
+            int width, height;
+            byte[] texture = m_structuredLightUI.GetScanTexture(out width, out height);
+            if (texture != null && m_settingShowTextures.Value)
+            {
+                if (whiteBalance)
+                {
+                    int max = 1;
+                    foreach (byte b in texture)
+                        max = Math.Max(max, b);
+                    texture = Array.ConvertAll(texture, b => (byte)(b * 255 / max));
+                }
+                m_texture->setPixels(texture, width, height);
+                m_geoScannedObject->setTexture(m_texture);
+            }
+            else
+            {
+                m_geoScannedObject->setTexture(null);
+            }
+            m_cameraImageView->setVisible(false);
+            m_geoScannedObject->setVisible(true);
+            if (autoAdjustCamera)
+            {
+                m_scene->fitView();
+            }
+            m_slUpdateCounter = m_structuredLightUI.GetScanUpdateCounter();
+            m_texUpdateCounter = m_structuredLightUI.GetTextureUpdateCounter();
+            if (m_settingViewMode.Value != "scan")
+            {
+                m_settingViewMode.Value = "scan";
+            }
+            m_scene->update();
+        }
+
+        /// <summary>
+        /// Shows the live camera image instead of the scan.
+        /// </summary>
+        public unsafe void ShowLive([MarshalAs(UnmanagedType.U1)] bool autoAdjustCamera)
+        {
+            m_geoScannedObject->setVisible(false);
+            m_cameraImageView->setVisible(true);
+            if (autoAdjustCamera)
+            {
+                m_scene->fitView();
+            }
+            if (m_settingViewMode.Value != "live")
+            {
+                m_settingViewMode.Value = "live";
+            }
+            m_scene->update();
+        }
+
+        /// <summary>
+        /// The scan is gone; the scan view shows what is left.
+        /// </summary>
+        public void OnScanErase(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (m_settingViewMode.Value == "scan")
+            {
+                ShowScan(false, false);
+            }
+        }
+
+        private static unsafe void v3dDisableExtendedSceneLogo(v3d.ExtendedScene* scene)
+        {
+            scene->disableLogo();
+        }
+
+        private unsafe void Cleanup()
+        {
+            if (m_scene != null)
+            {
+                v3d.IEventListener.Destroy(m_v3dEventListener);
+                v3d.CameraView.Destroy(m_textureView);
+                v3d.CameraView.Destroy(m_cameraImageView);
+                v3d.Texture.Destroy(m_texture);
+                v3d.Geo.Destroy(m_geoScannedObject);
+                v3d.ExtendedScene.Destroy(m_scene);
+                m_v3dEventListener = null;
+                m_textureView = null;
+                m_cameraImageView = null;
+                m_texture = null;
+                m_geoScannedObject = null;
+                m_scene = null;
+            }
         }
 
         /// <summary>

@@ -7,10 +7,12 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using ixmelix;
 using scan;
 using GUI;
-using Ookii.Dialogs.Wpf;
 
 namespace IXMELIX
 {
@@ -42,6 +44,9 @@ namespace IXMELIX
 			Successful = successful;
 		}
 	}
+
+	internal delegate void CalibDoneEventHandler(object sender, CalibDoneEventArgs e);
+	internal delegate void ScanDoneEventHandler(object sender, ScanDoneEventArgs e);
 
 	// ui part
 	internal partial class StructuredLightUI : IDisposable
@@ -368,6 +373,7 @@ namespace IXMELIX
 			scan.SLScan* slScan = nonGCObjects->m_scan;
 			NodeSetting patternCount = m_settings.GetNodeSetting("/Settings/StructuredLight/*[@title='PatternCount']");
 			patternCount.Value = (int)slScan->getPatternCount();
+			CapturePatternSequence();
 		}
 
 		public void RequestProjectorRecalibration()
@@ -692,6 +698,329 @@ namespace IXMELIX
 		{
 			ProjectSetupPattern();
 		}
+		///////////////////////////////////////////////////////////////
+		// scanning
+
+		private delegate void StructuredLightUI_SetStatusText_Delegate(string newText);
+
+		private const string PatternIDPath = "/Settings/StructuredLight/*[@title='PatternID']";
+		private const string PatternCountPath = "/Settings/StructuredLight/*[@title='PatternCount']";
+
+		/// <summary>
+		/// Sets up and starts one scan capture (a background scan in scan mode "background"); it
+		/// ends in the ScanDone event.
+		/// </summary>
+		unsafe public void StartScan()
+		{
+			bool isBackground = m_settingScanMode.Value == "background";
+			if (m_isCurrentScanBackground.Value != isBackground)
+				m_isCurrentScanBackground.Value = isBackground;
+			m_settingIsCurrentlyScanning.Value = true;
+			SetupScan(false);
+			SetupScanObjects(PatternColorSettingUsage.Apply);
+			m_settings.GetNodeSetting(PatternCountPath).Value = nonGCObjects->m_scan->getPatternCount();
+			CapturePatternSequence();
+		}
+
+		/// <summary>
+		/// Hands the triangulation, filtering, background and texture settings to the scan. A
+		/// calibration looks at the plain plate, without smoothing, outlier and plane removal.
+		/// </summary>
+		unsafe private void SetupScan(bool isCalibration)
+		{
+			scan.SLScan* slScan = nonGCObjects->m_scan;
+			slScan->setTriangulation(m_minContrast.Value, m_projectorReflectionFilter.Value,
+				m_minTriangulationAngle.Value, GetCalibGridSpace(), isCalibration);
+			slScan->setFiltering(isCalibration ? 0 : m_settingSmoothAverage.Value, m_settingQualityCheck.Value,
+				isCalibration ? 0 : m_settingOutlierRemoval.Value, m_settingMinDepth.Value, m_settingMaxDepth.Value,
+				m_settingRemoveCalibPlanes.Value && !isCalibration, m_settingDepthThresFactor.Value,
+				m_settingExtendedView.Value && m_settingExtendedViewPossible.Value);
+			slScan->setBackground(m_isCurrentScanBackground.Value, m_settingBackgroundRemovalEnabled.Value && !isCalibration,
+				m_settingAutoBackgroundRemovalEpsilon.Value ? -1 : m_settingBackgroundEpsilon.Value);
+			slScan->setTexture(!isCalibration && m_settingEnableTexturing.Value && m_settingAutoGrabTexture.Value);
+		}
+
+		/// <summary>
+		/// Sets the pattern sequence of the scan up from the pattern parameters. Ignore projects
+		/// white patterns whatever the PatternColor setting says.
+		/// </summary>
+		unsafe private void SetupScanObjects(PatternColorSettingUsage usage)
+		{
+			const string path = "/Settings/StructuredLight/PatternParameters/*[@title='{0}']";
+			nonGCObjects->m_scan->setPatternParameters(m_settingPatternMode.Value == "psk", IsBothOrientations(),
+				m_settings.GetAttributeSetting(string.Format(path, "Orientation")).Value.StartsWith("h"),
+				m_settings.GetNodeSetting(string.Format(path, "MinWavelength")).Value,
+				m_settings.GetNodeSetting(string.Format(path, "Shifts")).Value,
+				m_settings.GetNodeSetting(string.Format(path, "SymbolCount")).Value,
+				m_settings.GetNodeSetting(string.Format(path, "ShiftsPerLevel")).Value,
+				m_settings.GetScopeSetting(string.Format(path, "Inverse")).Value,
+				m_settingNoiseReduction.Value,
+				usage == PatternColorSettingUsage.Apply ? m_settingPatternColor.Value : "white",
+				m_settingProjectorBrightnessForScanning.Value);
+		}
+
+		/// <summary>
+		/// Runs the capture of the current pattern sequence as background work on the progress
+		/// manager; it ends in CapturePatternSequence_Finish.
+		/// </summary>
+		public void CapturePatternSequence()
+		{
+			m_oldPatternID = m_settings.GetNodeSetting(PatternIDPath).Value;
+			double holdingTime = GetMaxPatternHoldingTime();
+			m_progressManager.StartProgressDelegate(CapturePatternSequence_DoWork,
+				new double[] { holdingTime, holdingTime * m_settingMaxPatternHoldingTimeFactorTex.Value },
+				true, CapturePatternSequence_AfterWork);
+		}
+
+		// worker thread: projects each pattern, holds it and grabs its images, then decodes
+		unsafe private void CapturePatternSequence_DoWork(object sender, DoWorkEventArgs e)
+		{
+			double[] holdingTimes = (double[])e.Argument;
+			scan.SLScan* slScan = nonGCObjects->m_scan;
+			int count = slScan->getPatternCount();
+			for (int i = 0; i < count; i++) {
+				m_mainwnd.Dispatcher.Invoke(new Action<int>(ShowPattern), i);
+				System.Threading.Thread.Sleep((int)(holdingTimes[0] * 1000));
+				slScan->capture(i);
+				SetStatusText("_l10n_Title_StructuredLightScanning_n01l_ " + (i + 1) + "/" + count);
+				if (m_progressManager.SetProgress((i + 1.0) / count))
+					return;
+			}
+			// the texture is grabbed under full light
+			if (slScan->needsTexture()) {
+				m_mainwnd.Dispatcher.Invoke(new Action<int>(ShowPattern), -1);
+				System.Threading.Thread.Sleep((int)(holdingTimes[1] * 1000));
+			}
+			slScan->compute();
+		}
+
+		private void CapturePatternSequence_AfterWork(object sender, RunWorkerCompletedEventArgs e)
+		{
+			// a cancelled capture stops scanning and calibrating without a result
+			if (m_progressManager.CancellationPending) {
+				m_settingIsCurrentlyCalibrating.Value = false;
+				m_settingIsCurrentlyScanning.Value = false;
+			}
+			CapturePatternSequence_Finish(sender, e);
+		}
+
+		unsafe private void DidFinishScan()
+		{
+			scan.SLScan* slScan = nonGCObjects->m_scan;
+			bool successful = slScan->hasData();
+			SetStatusText("");
+			m_settings.GetNodeSetting(PatternIDPath).Value = m_oldPatternID;
+
+			if (m_settingIsCurrentlyCalibrating.Value) {
+				m_settingIsCurrentlyCalibrating.Value = false;
+				if (successful) {
+					m_sls->setProjectorCalibrated(true);
+					m_projectorIsCalibrated.Value = true;
+					m_doProjectorRecalibration = false;
+				} else {
+					// MainClass shows it on CalibDone
+					m_notification.SetMessage("_l10n_Error_SLS_Failed_n01l_", "_l10n_Title_StructuredLightScanning_n01l_",
+						Notification.Type.Error, 1, 0);
+				}
+				m_settingIsCurrentlyScanning.Value = false;
+				ProjectSetupPattern();
+				RaiseCalibDoneEvent(successful);
+				return;
+			}
+
+			if (successful) {
+				m_updateCounter++;
+				if (slScan->hasTexture())
+					m_textureUpdateCounter++;
+				if (m_isCurrentScanBackground.Value)
+					slScan->keepAsBackground();
+				// calibration verification: the scan's phase error (in degrees) against the threshold
+				m_errorWavelength = slScan->getPhaseError();
+				if (m_settingCalibVerificationEnable.Value) {
+					double threshold = m_settingCalibAngularThres.Value *
+						(m_settingExtendedView.Value ? m_settingCalibExtendedViewDisThresFactor.Value : 1.0);
+					m_goodScanValidateList.Add(m_errorWavelength * 360.0 <= threshold);
+				}
+			}
+			m_isScanDataAvailable.Value = successful;
+			m_isTextureAvailable.Value = successful && slScan->hasTexture();
+			UpdateIsBackgroundAvailable();
+			// ScanView shows the new scan when scanning ends, so the counters are set before
+			m_settingIsCurrentlyScanning.Value = false;
+			ProjectSetupPattern();
+			RaiseScanDoneEvent(successful ? ErrorCode.OK : ErrorCode.ScanFailed);
+		}
+
+		/// <summary>
+		/// The points (x,y,z triples) of the current scan, filtered with the current settings.
+		/// </summary>
+		unsafe internal float[] GetScanPoints()
+		{
+			if (!m_settingIsCurrentlyScanning.Value)
+				SetupScan(false);
+			return nonGCObjects->m_scan->getPoints();
+		}
+
+		/// <summary>
+		/// The gray texture of the current scan, or null.
+		/// </summary>
+		unsafe internal byte[] GetScanTexture(out int width, out int height)
+		{
+			return nonGCObjects->m_scan->getTexture(out width, out height);
+		}
+
+		unsafe private void UpdateIsBackgroundAvailable()
+		{
+			bool available = nonGCObjects->m_scan->hasBackground();
+			if (m_statusBackgroundAvailable.Value != available)
+				m_statusBackgroundAvailable.Value = available;
+		}
+
+		/// <summary>
+		/// Projects the setup pattern while no capture runs: in the structured light part the
+		/// current pattern of the sequence, otherwise full light.
+		/// </summary>
+		unsafe public void ProjectSetupPattern()
+		{
+			if (m_settingIsCurrentlyScanning.Value)
+				return;
+			SetupScanObjects(PatternColorSettingUsage.Apply);
+			m_settings.GetNodeSetting(PatternCountPath).Value = nonGCObjects->m_scan->getPatternCount();
+			bool structuredLightActive = m_settings.GetScopeSetting("/Settings/ActiveUIPart/*[@title='StructuredLight']").Value;
+			ShowPattern(structuredLightActive ? m_settings.GetNodeSetting(PatternIDPath).Value : -1);
+		}
+
+		// shows pattern id of the sequence (a negative id: full light) in the pattern window
+		private void ShowPattern(int id)
+		{
+			if (id >= 0)
+				m_settings.GetNodeSetting(PatternIDPath).Value = id;
+			m_slPatternWindow.SetPatternImage(PatternImage(id));
+		}
+
+		unsafe private BitmapSource PatternImage(int id)
+		{
+			const int width = scan.SLScan.ProjectorWidth, height = scan.SLScan.ProjectorHeight;
+			return BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgr24, null,
+				nonGCObjects->m_scan->getPattern(id, width, height), width * 3);
+		}
+
+		unsafe protected void ShowNextPattern(object sender, ExecutedRoutedEventArgs e)
+		{
+			int count = nonGCObjects->m_scan->getPatternCount();
+			ShowPattern((m_settings.GetNodeSetting(PatternIDPath).Value + 1) % count);
+		}
+
+		unsafe protected void ShowPreviousPattern(object sender, ExecutedRoutedEventArgs e)
+		{
+			int count = nonGCObjects->m_scan->getPatternCount();
+			ShowPattern((m_settings.GetNodeSetting(PatternIDPath).Value + count - 1) % count);
+		}
+
+		protected void ShowFirstPattern(object sender, ExecutedRoutedEventArgs e)
+		{
+			ShowPattern(0);
+		}
+
+		// Enter shows the pattern whose number was typed
+		protected void OnPatternWindowShowPatternIDKeyDown(object sender, KeyEventArgs e)
+		{
+			int id;
+			if (e.Key == Key.Enter && int.TryParse(((TextBox)sender).Text, out id))
+				ShowPattern(id);
+		}
+
+		/// <summary>
+		/// Writes the patterns of the sequence as PNG images into a folder the user picks.
+		/// </summary>
+		unsafe protected void SavePatternSequence(object sender, ExecutedRoutedEventArgs e)
+		{
+			System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog();
+			if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+				return;
+			int count = nonGCObjects->m_scan->getPatternCount();
+			for (int i = 0; i < count; i++) {
+				PngBitmapEncoder encoder = new PngBitmapEncoder();
+				encoder.Frames.Add(BitmapFrame.Create(PatternImage(i)));
+				using (System.IO.FileStream file = System.IO.File.Create(
+					System.IO.Path.Combine(dialog.SelectedPath, string.Format("Pattern{0:000}.png", i)))) {
+					encoder.Save(file);
+				}
+			}
+		}
+
+		/// <summary>
+		/// A new active profile ("quality", "default", "speed" or "custom") writes its pattern
+		/// parameters; while "custom" is active, edits of the custom profile are applied as well.
+		/// Then the projected pattern follows the parameters.
+		/// </summary>
+		protected void PatternParametersChanged(object sender, SettingChangedEventArgs e)
+		{
+			string profile = m_settingActiveProfile.Value;
+			// The parameters written here raise this handler again, with the profile unchanged.
+			if (profile != m_lastActiveProfile) {
+				m_lastActiveProfile = profile;
+				if (profile == "custom")
+					OverwritePatternParametersByCustomProfile();
+				else
+					SetPatternParametersToProfile(profile);
+			} else if (profile == "custom" && e.xmlElem.SelectSingleNode("ancestor::CustomProfile") != null) {
+				OverwritePatternParametersByCustomProfile();
+			}
+			ProjectSetupPattern();
+		}
+
+		/// <summary>
+		/// Step 0 turns outlier removal off; step n removes points that lie more than 8/n mm
+		/// from the mean of their neighbours.
+		/// </summary>
+		protected void OutlierRemovalChanged(object sender, SettingChangedEventArgs e)
+		{
+			int step = int.Parse(e.value, CultureInfo.InvariantCulture);
+			m_settingOutlierRemoval.Value = step > 0 ? 8.0 / step : 0.0;
+			m_settingOutlierRemovalText.Value = step > 0 ?
+				m_settingOutlierRemoval.Value.ToString("0.0", CultureInfo.InvariantCulture) + " mm" : "-";
+		}
+
+		protected void AutoNextScanToggleChanged(object sender, SettingChangedEventArgs e)
+		{
+			// the wait for the next scan starts anew
+			m_settingAutoNextScanProgress.Value = 0.0;
+		}
+
+		/// <summary>
+		/// With AutoNextScan on, each tick fills a twentieth of the wait; then the next scan of the
+		/// sequence starts through the StartScan command.
+		/// </summary>
+		private void OnTimerAutoNextScan()
+		{
+			if (!m_settingAutoNextScan.Value)
+				return;
+			double progress = m_settingAutoNextScanProgress.Value + 0.05;
+			if (progress >= 1.0) {
+				progress = 0.0;
+				GUI.NativeMethods.SendCommand(m_mainwnd, "StartScan");
+			}
+			m_settingAutoNextScanProgress.Value = progress;
+		}
+
+		unsafe public void OnScanErase(object sender, ExecutedRoutedEventArgs e)
+		{
+			nonGCObjects->m_scan->erase();
+			m_isScanDataAvailable.Value = false;
+			m_isTextureAvailable.Value = false;
+		}
+
+		/// <summary>
+		/// Adds the points of the current scan to shape fusion.
+		/// </summary>
+		public void ScanAddToFusion(object sender, ExecutedRoutedEventArgs e)
+		{
+			float[] points = GetScanPoints();
+			if (points.Length > 0)
+				m_shapeFusionUI.AddScan("Scan " + m_updateCounter, points);
+		}
+
 		///////////////////////////////////////////////////////////////
 		// IDisposable
 
