@@ -1967,6 +1967,11 @@ namespace IXMELIX
 						m_statusScanSequenceInProgress.Value = true;
 						m_progressManager.StartSession(sm.NumTurnsToGo, true);
 					}
+					else if (m_settingScanMode.Value == "sequence")
+					{
+						// the structured light part starts the next scans of the sequence
+						m_statusScanSequenceInProgress.Value = true;
+					}
 					sm.CurrentScanStatus = ScanStatus.StartScanning;
 					break;
 				case ScanStatus.StartScanning:
