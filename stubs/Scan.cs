@@ -450,8 +450,6 @@ namespace plugin
 		public static void Destroy(IMotor* motor) { Marshal.FreeHGlobal((IntPtr)motor); }
 
 		public void rotate(double degrees) { m_angle = (m_angle + degrees) % 360; }
-
-		public double getAngle() { return m_angle; }
 	}
 }
 

@@ -122,7 +122,6 @@ namespace v3d
 		public ExtendedScene* m_scene;
 		public Texture* m_texture;
 		public bool m_visible;
-		public int m_pointCount;
 
 		public static Geo* Create(ExtendedScene* scene)
 		{
@@ -138,12 +137,9 @@ namespace v3d
 		{
 			fixed (Geo* self = &this)
 				Store.Data[(IntPtr)self] = xyz;
-			m_pointCount = xyz == null ? 0 : xyz.Length / 3;
 		}
 
-		public int getPointCount() { return m_pointCount; }
-
-		/// <summary>The texture is mapped onto the points' x-y extent.</summary>
+		/// <summary>The texture is mapped onto the points' x-y extent, its first row at the largest y.</summary>
 		public void setTexture(Texture* texture) { m_texture = texture; }
 
 		public void setVisible(bool visible) { m_visible = visible; }
@@ -265,18 +261,6 @@ namespace v3d
 		public void clear() { Points().Clear(); m_count = 0; }
 
 		public int getPointCount() { return m_count; }
-
-		/// <summary>Even-odd rule.</summary>
-		public bool contains(int x, int y)
-		{
-			List<Point> p = Points();
-			bool inside = false;
-			for (int i = 0, j = p.Count - 1; i < p.Count; j = i++)
-				if ((p[i].Y > y) != (p[j].Y > y) &&
-					x < (p[j].X - p[i].X) * (double)(y - p[i].Y) / (p[j].Y - p[i].Y) + p[i].X)
-					inside = !inside;
-			return inside;
-		}
 	}
 
 	/// <summary>A 2-D overlay drawn over the view of clientWnd.</summary>
@@ -441,7 +425,7 @@ namespace IXMELIX
 			for (int i = 0; i + 2 < xyz.Length; i += 3)
 			{
 				int gray = g->m_texture != null
-					? g->m_texture->sample((xyz[i] - x0) / Math.Max(x1 - x0, 1e-6f), (xyz[i + 1] - y0) / Math.Max(y1 - y0, 1e-6f))
+					? g->m_texture->sample((xyz[i] - x0) / Math.Max(x1 - x0, 1e-6f), (y1 - xyz[i + 1]) / Math.Max(y1 - y0, 1e-6f))
 					: 80 + (int)(175 * (xyz[i + 2] - z0) / Math.Max(z1 - z0, 1e-6f));
 				float px = Width / 2 + (xyz[i] - s->m_centerX) * s->m_scale * size;
 				float py = Height / 2 - (xyz[i + 1] - s->m_centerY) * s->m_scale * size;

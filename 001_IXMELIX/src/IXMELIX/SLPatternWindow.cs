@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -85,8 +86,9 @@ namespace IXMELIX
 
 		private static void OnScreenIDChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
 		{
+			// a window with a pattern moves, or shows up when it was hidden on a missing screen
 			SLPatternWindow wnd = (SLPatternWindow)obj;
-			if (wnd.IsVisible)
+			if (wnd.m_image.Source != null)
 				wnd.PlaceOnScreen();
 		}
 
@@ -110,6 +112,13 @@ namespace IXMELIX
 			Height = bounds.Height;
 			Show();
 			WindowState = WindowState.Maximized;
+		}
+
+		// closing (Alt+F4) only hides it, so that the next pattern can show it again
+		protected override void OnClosing(CancelEventArgs e)
+		{
+			e.Cancel = true;
+			Hide();
 		}
 
 		private void OnKeyDown(object sender, KeyEventArgs e)

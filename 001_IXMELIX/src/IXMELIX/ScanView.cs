@@ -124,6 +124,7 @@ namespace IXMELIX
         /// </summary>
         public void OnEraseTexture(object sender, ExecutedRoutedEventArgs e)
         {
+            m_structuredLightUI.OnEraseTexture(sender, e);
             if (m_settingViewMode.Value == "scan")
             {
                 ShowScan(false, false);   //false=no auto camera adjust
@@ -285,6 +286,11 @@ namespace IXMELIX
         /// </summary>
         public unsafe void ShowScan([MarshalAs(UnmanagedType.U1)] bool autoAdjustCamera, [MarshalAs(UnmanagedType.U1)] bool whiteBalance)
         {
+            // first, as the view mode change shows the scan once more (with its own flags)
+            if (m_settingViewMode.Value != "scan")
+            {
+                m_settingViewMode.Value = "scan";
+            }
             m_geoScannedObject->setPoints(m_structuredLightUI.GetScanPoints());
             int width, height;
             byte[] texture = m_structuredLightUI.GetScanTexture(out width, out height);
@@ -312,10 +318,6 @@ namespace IXMELIX
             }
             m_slUpdateCounter = m_structuredLightUI.GetScanUpdateCounter();
             m_texUpdateCounter = m_structuredLightUI.GetTextureUpdateCounter();
-            if (m_settingViewMode.Value != "scan")
-            {
-                m_settingViewMode.Value = "scan";
-            }
             m_scene->update();
         }
 

@@ -796,10 +796,13 @@ namespace IXMELIX
 
 		private void CapturePatternSequence_AfterWork(object sender, RunWorkerCompletedEventArgs e)
 		{
-			// a cancelled capture stops scanning and calibrating without a result
+			// a cancelled capture stops scanning and calibrating without a result; the setup pattern
+			// comes back
 			if (m_progressManager.CancellationPending) {
 				m_settingIsCurrentlyCalibrating.Value = false;
 				m_settingIsCurrentlyScanning.Value = false;
+				m_settings.GetNodeSetting(PatternIDPath).Value = m_oldPatternID;
+				ProjectSetupPattern();
 			}
 			CapturePatternSequence_Finish(sender, e);
 		}
@@ -812,6 +815,8 @@ namespace IXMELIX
 			m_settings.GetNodeSetting(PatternIDPath).Value = m_oldPatternID;
 
 			if (m_settingIsCurrentlyCalibrating.Value) {
+				// scanning ends while calibrating is still set, so ScanView shows the live image
+				m_settingIsCurrentlyScanning.Value = false;
 				m_settingIsCurrentlyCalibrating.Value = false;
 				if (successful) {
 					m_sls->setProjectorCalibrated(true);
@@ -822,7 +827,6 @@ namespace IXMELIX
 					m_notification.SetMessage("_l10n_Error_SLS_Failed_n01l_", "_l10n_Title_StructuredLightScanning_n01l_",
 						Notification.Type.Error, 1, 0);
 				}
-				m_settingIsCurrentlyScanning.Value = false;
 				ProjectSetupPattern();
 				RaiseCalibDoneEvent(successful);
 				return;
@@ -862,11 +866,12 @@ namespace IXMELIX
 		}
 
 		/// <summary>
-		/// The gray texture of the current scan, or null.
+		/// The gray texture of the current scan, or null (also once it is erased).
 		/// </summary>
 		unsafe internal byte[] GetScanTexture(out int width, out int height)
 		{
-			return nonGCObjects->m_scan->getTexture(out width, out height);
+			byte[] texture = nonGCObjects->m_scan->getTexture(out width, out height);
+			return m_isTextureAvailable.Value ? texture : null;
 		}
 
 		unsafe private void UpdateIsBackgroundAvailable()
@@ -1008,6 +1013,11 @@ namespace IXMELIX
 		{
 			nonGCObjects->m_scan->erase();
 			m_isScanDataAvailable.Value = false;
+			m_isTextureAvailable.Value = false;
+		}
+
+		public void OnEraseTexture(object sender, ExecutedRoutedEventArgs e)
+		{
 			m_isTextureAvailable.Value = false;
 		}
 
