@@ -209,6 +209,7 @@ namespace surf
 					s.Id = sf->m_nextShapeId++;
 					Of(sf).Shapes.Add(s);
 				}
+				Console.Out.Write('>');
 				return ixmelix.ErrorCode.OK;
 			}
 			catch (Exception ex)

@@ -421,6 +421,13 @@ namespace IXMELIX
 			{
 				m_settings.SetBinding((DependencyObject)m_mainwnd.FindName("ActiveUIPart_" + part), System.Windows.Controls.MenuItem.IsCheckedProperty, "/Settings/ActiveUIPart/*[@title='" + part + "']/@value");
 			}
+			// the measuring results show in the text blocks named like their settings
+			foreach (XmlElement setting in m_settings.GetXmlDocument().SelectNodes("/Settings/Measure//*[@value]"))
+			{
+				TextBlock textBlock = m_mainwnd.FindName(setting.GetAttribute("title")) as TextBlock;
+				if (textBlock != null)
+					m_settings.SetBinding(textBlock, TextBlock.TextProperty, "/Settings/Measure//*[@title='" + setting.GetAttribute("title") + "']/@value");
+			}
 
 			// Loaded handlers run in this order: 3D view, UI parts, then an update of the cameras
 			// known by then

@@ -20,6 +20,8 @@ namespace IXMELIX
 			window = new Window();
 			window.Title = title;
 			window.Content = XamlReader.Parse(xamlText, context);
+			// the names of the text are found through the window (FindName)
+			NameScope.SetNameScope(window, NameScope.GetNameScope((DependencyObject)window.Content));
 			window.Owner = owner;
 			window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
 			window.SizeToContent = SizeToContent.WidthAndHeight;
