@@ -447,10 +447,30 @@ namespace IXMELIX
 			m_dispatcherTimer.Tick += new EventHandler(OnDispatcherTimer);
 			m_dispatcherTimer.Start();
 
+			// The licence agreement is asked for until it is accepted; without it the program ends.
+			BoolSetting licenseAgreementAccepted = m_settings.GetScopeSetting("/Settings/Licensing/*[@title='LicenseAgreementAccepted']");
+			if (!licenseAgreementAccepted.Value)
+			{
+				String agreementText = "<StackPanel Margin='16'>" +
+					"<TextBlock Text='_l10n_LicenseAgreement_Text_n01l_' TextWrapping='Wrap' MaxWidth='400' Margin='0,0,0,16'/>" +
+					"<Button Content='Accept' HorizontalAlignment='Right' MinWidth='80' IsDefault='True' Command='{DynamicResource AcceptLicenseAgreement}'/>" +
+					"</StackPanel>";
+				Window agreementWindow = null;
+				CommandBinding acceptBinding = new CommandBinding((RoutedCommand)m_mainwnd.FindResource("AcceptLicenseAgreement"), AcceptLicenseAgreement);
+				licenseAgreementAccepted.Value = MessageDialog.Show(ref agreementWindow, "IXMELIX", agreementText.Localize(m_mainwnd.Resources), null, true, false, acceptBinding) == true;
+				if (!licenseAgreementAccepted.Value)
+				{
+					CloseIXMELIX(null, null);
+					return;
+				}
+			}
+
 			m_mainwnd.WindowState = (WindowState)m_settingWindowState.Value;
 			m_mainwnd.Show();
 			if (m_takeScreenshotGUI != null)
 				StartScreenshotTimer();
+			if (m_crashDetector.DidDetectApplicationCrash())
+				m_notification.Show("_l10n_Warning_ApplicationCrash_n01l_", "IXMELIX", Notification.Type.Warning);
 
 			// The window's messages run in this frame until m_keepRunning is cleared.
 			DispatcherFrame frame = new DispatcherFrame();
@@ -497,6 +517,7 @@ namespace IXMELIX
 			m_settingTurntableTilted = s.GetScopeSetting("/Settings/Turntable/*[@title='Tilted']");
 			m_settingTurntableTiltAvailable = s.GetScopeSetting("/Settings/Turntable/*[@title='TiltAvailable']");
 			m_settingCanSave = s.GetScopeSetting("/Settings/Licensing/*[@title='CanSave']");
+			m_settingUpdateAvailable = s.GetScopeSetting("/Settings/Service/*[@title='UpdateAvailable']");
 			m_settingWindowState = s.GetNodeSetting("/Settings/MainWindow/*[@title='WindowState']");
 			m_settingPreventProcessorIdleState = s.GetScopeSetting("/Settings/Cameras/*[@title='PreventProcessorIdleState']");
 			m_settingLeftSidebarVisible = s.GetScopeSetting("/Settings/MainWindow/*[@title='LeftSidebarVisible']");
@@ -542,7 +563,7 @@ namespace IXMELIX
 			AddCommandBinding("SaveProject", SaveProject, CanSaveProject);
 			AddCommandBinding("SaveProjectAs", SaveProjectAs, null);
 			AddCommandBinding("OpenAdvancedSettings", OpenAdvancedSettings, null);
-			AddCommandBinding("StartAutoUpdate", StartAutoUpdate, null);
+			AddCommandBinding("StartAutoUpdate", StartAutoUpdate, CanStartAutoUpdate);
 			AddCommandBinding("OpenWebPage", OpenWebPage, null);
 			AddCommandBinding("StartProcessAbs", StartProcessAbs, null);
 			AddCommandBinding("StartProcessRel", StartProcessRel, null);
@@ -560,7 +581,6 @@ namespace IXMELIX
 			AddCommandBinding("AddCalibrationView", AddCalibrationView, null);
 			AddCommandBinding("CalibrateCamera", CalibrateCamera, null);
 			AddCommandBinding("RecalibrateProjector", RecalibrateProjector, CanRecalibrateProjector);
-			AddCommandBinding("AcceptLicenseAgreement", AcceptLicenseAgreement, null);
 		}
 
 		/// <summary>
@@ -1190,6 +1210,14 @@ namespace IXMELIX
 				if (m_versionUpdate.PrepareVersionUpdate())
 					m_mainwnd.Close();
 			}
+		}
+
+		/// <summary>
+		/// Offered while the version check has found a newer version.
+		/// </summary>
+		private void CanStartAutoUpdate(object sender, CanExecuteRoutedEventArgs e)
+		{
+			e.CanExecute = m_settingUpdateAvailable.Value;
 		}
 
 		private void OpenWebPage(object sender, ExecutedRoutedEventArgs e)
@@ -2191,6 +2219,7 @@ namespace IXMELIX
 		private BoolSetting m_settingTurntableTilted;
 		private BoolSetting m_settingTurntableTiltAvailable;
 		private BoolSetting m_settingCanSave;
+		private BoolSetting m_settingUpdateAvailable;
 		private NodeSetting m_settingWindowState;
 		private BoolSetting m_settingPreventProcessorIdleState;
 		private BoolSetting m_settingLeftSidebarVisible;
