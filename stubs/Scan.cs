@@ -440,16 +440,21 @@ namespace scan
 
 namespace plugin
 {
-	/// <summary>The turntable motor: keeps its angle and turns by what it is asked.</summary>
+	/// <summary>The turntable motor: keeps its angle and turns by what it is asked; it can tilt.</summary>
 	public unsafe struct IMotor
 	{
 		public double m_angle;
+		public bool m_tilted;
 
 		public static IMotor* Create() { return scan.Scene.Alloc<IMotor>(); }
 
 		public static void Destroy(IMotor* motor) { Marshal.FreeHGlobal((IntPtr)motor); }
 
 		public void rotate(double degrees) { m_angle = (m_angle + degrees) % 360; }
+
+		public bool canTilt() { return true; }
+
+		public void setTilted(bool tilted) { m_tilted = tilted; }
 	}
 }
 

@@ -1123,6 +1123,7 @@ namespace IXMELIX
 
 		private void OnScanModeChanged(object sender, SettingChangedEventArgs e)
 		{
+			EndScanSequence();
 			m_scanView.ShowLive(sender, null);
 		}
 
@@ -1783,7 +1784,7 @@ namespace IXMELIX
 
 		/// <summary>
 		/// Creates or destroys the turntable motor. InitActive and InitProgress show the
-		/// initialization while the motor is created.
+		/// initialization while the motor is created; a new motor takes the Tilted setting.
 		/// </summary>
 		unsafe private void UpdateTurntablePlugin(bool enable)
 		{
@@ -1797,11 +1798,14 @@ namespace IXMELIX
 				Console.WriteLine("Turntable initialized in {0} ms.", (m_turntableInitEndTime - m_turntableInitStartTime) / TimeSpan.TicksPerMillisecond);
 				m_settingTurntableInitProgress.Value = 1;
 				m_settingTurntableInitActive.Value = false;
+				m_settingTurntableTiltAvailable.Value = m_turntable->canTilt();
+				m_turntable->setTilted(m_settingTurntableTilted.Value);
 			}
 			else if (!enable && m_turntable != null)
 			{
 				IMotor.Destroy(m_turntable);
 				m_turntable = null;
+				m_settingTurntableTiltAvailable.Value = false;
 			}
 		}
 
