@@ -226,6 +226,9 @@ namespace GUI
                 m_cancelButton.IsEnabled = true;
                 System.Windows.Visibility visibility = ((showCancelButton == false) ? Visibility.Collapsed : Visibility.Visible);
                 m_cancelButton.Visibility = visibility;
+                // In a session StartSession has already subscribed the handler, so it is removed
+                // first to keep a single one.
+                m_cancelButton.Click -= new RoutedEventHandler(CancelButtonClicked);
                 m_cancelButton.Click += new RoutedEventHandler(CancelButtonClicked);
             }
             m_cancellationPending = false;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -149,7 +150,12 @@ namespace IXMELIX
 			}
 			else if(command[0]=='p')
 			{
-				double pause = Convert.ToDouble(command.Substring(1)); // in seconds
+				double pause; // in seconds
+				if(!double.TryParse(command.Substring(1), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out pause))
+				{
+					Console.WriteLine("Scripter: Command '{0}' is invalid.", command);
+					return;
+				}
 				int millis = (int) (pause * 1000);
 				Console.WriteLine("Scripter: Waiting for {0} ms...", millis);
 				m_timer.Stop();
@@ -170,7 +176,12 @@ namespace IXMELIX
 			{
 				// "r0" and "r1" both mean a single run, since the index advances whenever the
 				// counter is at most 1.
-				int numrep = Convert.ToInt32(command.Substring(1)) ; 
+				int numrep;
+				if(!int.TryParse(command.Substring(1), NumberStyles.Integer, CultureInfo.InvariantCulture, out numrep))
+				{
+					Console.WriteLine("Scripter: Command '{0}' is invalid.", command);
+					return;
+				}
 				m_numRepeats = numrep ;
 				Console.WriteLine("Scripter: Repeat the following Command {0} times...", numrep);
 			}

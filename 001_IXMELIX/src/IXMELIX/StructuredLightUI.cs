@@ -334,6 +334,7 @@ namespace IXMELIX
 				// The destructors run first, and only then is the raw memory freed with the size
 				// it was allocated with.
 				CSUtilities.delete(nonGCObjects, NonGCObjectsSize);
+				nonGCObjects = null;
 			}
 		}
 
