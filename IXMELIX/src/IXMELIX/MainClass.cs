@@ -78,24 +78,24 @@ namespace IXMELIX
 		{
 			public StateMachine()
 			{
-				eba = AddFlatPlateViewStatus.Idle;
-				eay = CalibStatus.Idle;
-				eaz = ScanStatus.Idle;
-				ebb = 0L;
-				ebc = new System.Diagnostics.Stopwatch();
-				ebd = 0;
-				ebe = new System.Collections.Generic.List<int>();
+				m_currentAddFlatPlateViewStatus = AddFlatPlateViewStatus.Idle;
+				m_currentCalibStatus = CalibStatus.Idle;
+				m_currentScanStatus = ScanStatus.Idle;
+				m_waitTime = 0L;
+				m_timer = new System.Diagnostics.Stopwatch();
+				m_numTurnsToGo = 0;
+				m_sequenceMeshIDs = new System.Collections.Generic.List<int>();
 			}
 
 			public CalibStatus CurrentCalibStatus
 			{
 				get
 				{
-					return eay;
+					return m_currentCalibStatus;
 				}
 				set
 				{
-					eay = value;
+					m_currentCalibStatus = value;
 				}
 			}
 
@@ -103,11 +103,11 @@ namespace IXMELIX
 			{
 				get
 				{
-					return eaz;
+					return m_currentScanStatus;
 				}
 				set
 				{
-					eaz = value;
+					m_currentScanStatus = value;
 				}
 			}
 
@@ -115,22 +115,22 @@ namespace IXMELIX
 			{
 				get
 				{
-					return eba;
+					return m_currentAddFlatPlateViewStatus;
 				}
 				set
 				{
-					eba = value;
+					m_currentAddFlatPlateViewStatus = value;
 				}
 			}
 			public long WaitTime
 			{
 				get
 				{
-					return ebb;
+					return m_waitTime;
 				}
 				set
 				{
-					ebb = value;
+					m_waitTime = value;
 				}
 			}
 
@@ -138,11 +138,11 @@ namespace IXMELIX
 			{
 				get
 				{
-					return ebc;
+					return m_timer;
 				}
 				set
 				{
-					ebc = value;
+					m_timer = value;
 				}
 			}
 
@@ -150,11 +150,11 @@ namespace IXMELIX
 			{
 				get
 				{
-					return ebd;
+					return m_numTurnsToGo;
 				}
 				set
 				{
-					ebd = value;
+					m_numTurnsToGo = value;
 				}
 			}
 
@@ -162,22 +162,22 @@ namespace IXMELIX
 			{
 				get
 				{
-					return ebe;
+					return m_sequenceMeshIDs;
 				}
 				set
 				{
-					ebe = value;
+					m_sequenceMeshIDs = value;
 				}
 
 			}
 
-			private CalibStatus eay;
-			private ScanStatus eaz;
-			private AddFlatPlateViewStatus eba;
-			private long ebb;
-			private System.Diagnostics.Stopwatch ebc;
-			private int ebd;
-			private List<int> ebe;
+			private CalibStatus m_currentCalibStatus;
+			private ScanStatus m_currentScanStatus;
+			private AddFlatPlateViewStatus m_currentAddFlatPlateViewStatus;
+			private long m_waitTime;
+			private System.Diagnostics.Stopwatch m_timer;
+			private int m_numTurnsToGo;
+			private List<int> m_sequenceMeshIDs;
 		};
 
 		protected class TakeScreenshotGUI
@@ -186,44 +186,44 @@ namespace IXMELIX
 			{
 				get
 				{
-					return ebf;
+					return m_filename;
 				}
 				set
 				{
-					ebf = value;
+					m_filename = value;
 				}
 			}
 			public System.Drawing.Rectangle Roi
 			{
 				get
 				{
-					return ebg;
+					return m_roi;
 				}
 				set
 				{
-					ebg = value;
+					m_roi = value;
 				}
 			}
 			public double WaitTime
 			{
 				get
 				{
-					return ebh;
+					return m_waitTime;
 				}
 				set
 				{
-					ebh = value;
+					m_waitTime = value;
 				}
 			}
 			public bool IsAutoClose
 			{
 				get
 				{
-                    return ebi;
+                    return m_isAutoClose;
 				}
 				set
 				{
-                    ebi = value;
+                    m_isAutoClose = value;
 				}
 			}
 			public static TakeScreenshotGUI New(String parameterString)
@@ -237,7 +237,7 @@ namespace IXMELIX
 				paramStrings = parameterString.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
 				if (paramStrings.Length < 5) return null;
 				ret = new TakeScreenshotGUI();
-                ret.ebf = paramStrings[0];
+                ret.m_filename = paramStrings[0];
 				int x = 0;
 				int y = 0;
 				int sx = 0;
@@ -248,20 +248,20 @@ namespace IXMELIX
 				if (paramStrings.Length >= 3) Int32.TryParse(paramStrings[2], out y);
 				if (paramStrings.Length >= 4) Int32.TryParse(paramStrings[3], out sx);
 				if (paramStrings.Length >= 5) Int32.TryParse(paramStrings[4], out sy);
-                ret.ebg = new System.Drawing.Rectangle(x, y, sx, sy);
+                ret.m_roi = new System.Drawing.Rectangle(x, y, sx, sy);
 				double lt = 5;
 				// The default of 5 survives only when there is no sixth field. A sixth field that
 				// fails to parse sets the wait time to 0. The value is parsed with the current
 				// culture.
 				if (paramStrings.Length >= 6) Double.TryParse(paramStrings[5], out lt);
-                ret.ebh = lt;
-                ret.ebi = true;
+                ret.m_waitTime = lt;
+                ret.m_isAutoClose = true;
 				return ret;
 			}
-            private String ebf;
-            private System.Drawing.Rectangle ebg;
-            private double ebh;
-            private bool ebi;
+            private String m_filename;
+            private System.Drawing.Rectangle m_roi;
+            private double m_waitTime;
+            private bool m_isAutoClose;
 		};
 
 		public class ExpectedProduct
@@ -362,8 +362,8 @@ namespace IXMELIX
 
 		/// <summary>
 		/// Builds everything, shows the main window and runs until m_keepRunning is cleared. The UI
-		/// parts are built when the window is loaded (OnLoaded1, OnLoaded2), and a project given
-		/// on the command line is loaded after them.
+		/// parts are built when the window is loaded (OnLoadedCreateV3dView, OnLoadedCreateUIParts),
+		/// and a project given on the command line is loaded after them.
 		/// </summary>
 		unsafe private void Run(String[] args)
 		{
@@ -431,8 +431,8 @@ namespace IXMELIX
 
 			// Loaded handlers run in this order: 3D view, UI parts, then an update of the cameras
 			// known by then
-			m_mainwnd.Loaded += new RoutedEventHandler(OnLoaded1);
-			m_mainwnd.Loaded += new RoutedEventHandler(OnLoaded2);
+			m_mainwnd.Loaded += new RoutedEventHandler(OnLoadedCreateV3dView);
+			m_mainwnd.Loaded += new RoutedEventHandler(OnLoadedCreateUIParts);
 			m_mainwnd.Loaded += new RoutedEventHandler(OnLoadedAlreadyRunning);
 			m_mainwnd.StateChanged += new EventHandler(OnWindowStateChanged);
 			m_mainwnd.Closing += new CancelEventHandler(OnClosing);
@@ -719,7 +719,7 @@ namespace IXMELIX
 		/// The creation handler is attached before InitializeComponent and hosting, so it is
 		/// already in place when the client window is created.
 		/// </summary>
-		private void OnLoaded1(object sender, RoutedEventArgs e)
+		private void OnLoadedCreateV3dView(object sender, RoutedEventArgs e)
 		{
 			WindowsFormsHost v3dViewHost = (WindowsFormsHost)m_mainwnd.FindName("V3dViewHost");
 			m_v3dView = new V3dView(false);
@@ -739,14 +739,12 @@ namespace IXMELIX
 			m_mainwnd.Deactivated += new System.EventHandler(m_v3dView.OnApplicationDeactivated);
 		}
 
-		unsafe private void OnLoaded2(object sender, RoutedEventArgs e)
+		unsafe private void OnLoadedCreateUIParts(object sender, RoutedEventArgs e)
 		{
 			System.Windows.Forms.Timer dispatchTimer = new System.Windows.Forms.Timer();
-			SLPatternWindow slPattern = new SLPatternWindow(m_mainwnd, m_notification);
-			m_slPatternWindow = slPattern;
-			CameraUI2 cameraUI2 = new CameraUI2(m_mainwnd, m_settings, m_notification, slPattern, m_sls);
-			m_cameraUI2 = cameraUI2;
-			m_hwSetupUI = new HwSetupUI(m_mainwnd, m_settings, m_notification, cameraUI2, m_slPatternWindow, m_sls, m_hwSetup, m_progressManager, m_sysListener);
+			m_slPatternWindow = new SLPatternWindow(m_mainwnd, m_notification);
+			m_cameraUI2 = new CameraUI2(m_mainwnd, m_settings, m_notification, m_slPatternWindow, m_sls);
+			m_hwSetupUI = new HwSetupUI(m_mainwnd, m_settings, m_notification, m_cameraUI2, m_slPatternWindow, m_sls, m_hwSetup, m_progressManager, m_sysListener);
 			m_shapeFusionUI = new MeasureUI(m_mainwnd, m_settings, m_progressManager, m_notification, m_v3dView);
 			m_shapeFusionUI.Initialize();
 
@@ -754,11 +752,9 @@ namespace IXMELIX
 			m_isActive_ScanView.Value = true;
             m_shapeFusionUI.SetLicenseData(m_lfd);
 
-			StructuredLightUI sUI = new StructuredLightUI(m_mainwnd, m_settings, m_sls, m_hwSetup, m_shapeFusionUI, m_slPatternWindow, m_progressManager, m_notification);
-			m_structuredLightUI = sUI;
-			ScanView scanView = new ScanView(m_mainwnd, m_settings, m_v3dView, sUI, m_notification);
-			m_scanView = scanView;
-			m_cameraUI2.Set3DCameraImageView(scanView.GetCameraImageView());
+			m_structuredLightUI = new StructuredLightUI(m_mainwnd, m_settings, m_sls, m_hwSetup, m_shapeFusionUI, m_slPatternWindow, m_progressManager, m_notification);
+			m_scanView = new ScanView(m_mainwnd, m_settings, m_v3dView, m_structuredLightUI, m_notification);
+			m_cameraUI2.Set3DCameraImageView(m_scanView.GetCameraImageView());
 
 			m_hwSetupUI.OnLoaded(sender, e);
 
@@ -781,9 +777,8 @@ namespace IXMELIX
 
 			m_settings.AddSettingChangedEvent("/Settings/HardwareSetup/*[@title='CurrentProfile']", new SettingChangedEventHandler(OnProfileChosen), true);
 
-			HwSetupUI hwSetupUI = m_hwSetupUI;
 			// A missing hardware setup UI counts as not matching.
-			bool isSprout = hwSetupUI?.IsSprout() ?? false;
+			bool isSprout = m_hwSetupUI?.IsSprout() ?? false;
 			if (isSprout)
 				LoadSproutDefaultProfile();
 
@@ -854,12 +849,11 @@ namespace IXMELIX
 
 		private void SetStatusText(String newText)
 		{
-			Window mainwnd = m_mainwnd;
-			if (mainwnd != null)
+			if (m_mainwnd != null)
 			{
 				// Calls from other threads are queued with BeginInvoke and re-enter this method on
 				// the UI thread, so the text appears later and not before the return.
-				if (!mainwnd.Dispatcher.CheckAccess())
+				if (!m_mainwnd.Dispatcher.CheckAccess())
 				{
 					m_mainwnd.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new MainWindow_SetStatusText_Delegate(SetStatusText), newText);
 				}
@@ -920,29 +914,29 @@ namespace IXMELIX
 			Visual vw = e.Parameter as Visual;
 			if (vw != null)
 			{
-				TextBox valueTextBox2 = null;
-				TextBox ValueTextBox2 = null;
+				TextBox sourceTextBox = null;
+				TextBox targetTextBox = null;
 				int count = VisualTreeHelper.GetChildrenCount(vw);
 				for (int i = 0; i < count; i++)
 				{
-					TextBox valueTextBox = VisualTreeHelper.GetChild(vw, i) as TextBox;
-					if (valueTextBox != null)
+					TextBox childTextBox = VisualTreeHelper.GetChild(vw, i) as TextBox;
+					if (childTextBox != null)
 					{
-						if (valueTextBox.Name == "value")
+						if (childTextBox.Name == "value")
 						{
-							valueTextBox2 = valueTextBox;
+							sourceTextBox = childTextBox;
 						}
-						if (valueTextBox.Name == "ValueTextBox")
+						if (childTextBox.Name == "ValueTextBox")
 						{
-							ValueTextBox2 = valueTextBox;
+							targetTextBox = childTextBox;
 						}
 					}
 				}
 
-				if (valueTextBox2 != null && ValueTextBox2 != null)
+				if (sourceTextBox != null && targetTextBox != null)
 				{
-					ValueTextBox2.Text = valueTextBox2.Text;
-					ValueTextBox2.GetBindingExpression(TextBox.TextProperty).UpdateSource();
+					targetTextBox.Text = sourceTextBox.Text;
+					targetTextBox.GetBindingExpression(TextBox.TextProperty).UpdateSource();
 				}
 			}
 		}
@@ -1026,7 +1020,7 @@ namespace IXMELIX
 
 				if (!String.IsNullOrEmpty(m_settingProjectDir.Value))
 				{
-					saveFileDialog.InitialDirectory = (String)m_settingProjectDir.Value;
+					saveFileDialog.InitialDirectory = m_settingProjectDir.Value;
 				}
 
 				if (!String.IsNullOrEmpty(m_settingProjectName.Value))
@@ -1063,15 +1057,12 @@ namespace IXMELIX
 		/// </summary>
 		unsafe private void ActiveUIPartChanged(object sender, SettingChangedEventArgs e)
 		{
-			bool activate = true;
-
 			// deactivate all parts
 			if (e.value.ToLowerInvariant() == "true")
 			{
-				ShapeFusionUI shapeFusionUIRef = m_shapeFusionUI;
-				if (shapeFusionUIRef != null)
+				if (m_shapeFusionUI != null)
 				{
-					shapeFusionUIRef.StopTools();
+					m_shapeFusionUI.StopTools();
 				}
 
 				if (e.title != "Setup")
@@ -1081,7 +1072,7 @@ namespace IXMELIX
 				if (e.title != "ShapeFusion")
 					m_isActive_ShapeFusion.Value = false;
 
-				if (m_isActive_ShapeFusion.Value == activate)
+				if (m_isActive_ShapeFusion.Value)
 				{
 					m_isActive_ScanView.Value = false;
 					m_isActive_ShapeFusionView.Value = true;
@@ -1265,10 +1256,9 @@ namespace IXMELIX
 
 		private void TakeScreenshot(object sender, ExecutedRoutedEventArgs e)
 		{
-			V3dView v3dView = m_v3dView;
-			if (v3dView != null)
+			if (m_v3dView != null)
 			{
-				if (!v3dView.Focused)
+				if (!m_v3dView.Focused)
 				{
 					m_v3dView.Focus(); // to make remote app work when clicking refresh button
 				}
@@ -1280,10 +1270,9 @@ namespace IXMELIX
 		}
 		private void StopTools(object sender, ExecutedRoutedEventArgs e)
 		{
-			ShapeFusionUI shapeFusionUIRef = m_shapeFusionUI;
-			if (shapeFusionUIRef != null)
+			if (m_shapeFusionUI != null)
 			{
-				shapeFusionUIRef.StopTools();
+				m_shapeFusionUI.StopTools();
 			}
 		}
 		private void SelectTool(object sender, ExecutedRoutedEventArgs e)
@@ -1520,10 +1509,9 @@ namespace IXMELIX
 					String productName = node.Attributes["product"].Value;
 					SelectStructuredLightScannerBaseOnProductName(productName);
 					// set up camera device based on profile
-					HwSetupUI hwSetupUI = m_hwSetupUI;
-					if (hwSetupUI != null)
+					if (m_hwSetupUI != null)
 					{
-						hwSetupUI.OnProfileChosen(sender, e);
+						m_hwSetupUI.OnProfileChosen(sender, e);
 					}
 				}
 			}
@@ -1583,8 +1571,7 @@ namespace IXMELIX
 		unsafe private void CanRecalibrateProjector(object sender, CanExecuteRoutedEventArgs e)
 		{
 			e.CanExecute = false;
-			StructuredLightScanner* sls = m_sls;
-			if (sls != null && m_sls->getNumPhotoCameras() > 1 && NativeMethods.IsProjectorCalibrated(m_sls))
+			if (m_sls != null && m_sls->getNumPhotoCameras() > 1 && NativeMethods.IsProjectorCalibrated(m_sls))
 			{
 				e.CanExecute = true;
 			}
@@ -1596,8 +1583,7 @@ namespace IXMELIX
 		private void AcceptLicenseAgreement(object sender, ExecutedRoutedEventArgs e)
 		{
 			Window window = FindAncesterWindow((DependencyObject)e.OriginalSource);
-			bool? dialogResult = true;
-			window.DialogResult = dialogResult;
+			window.DialogResult = true;
 		}
 
 
@@ -1738,8 +1724,8 @@ namespace IXMELIX
 		}
 
 		/// <summary>
-		/// Reads the licence file again (timer of OnLoaded2) and hands the result to the parts
-		/// that check it.
+		/// Reads the licence file again (timer of OnLoadedCreateUIParts) and hands the result to
+		/// the parts that check it.
 		/// </summary>
 		private void CP_CLV(object sender, EventArgs e)
 		{
@@ -1841,9 +1827,8 @@ namespace IXMELIX
 			if (productSetting.Value != product)
 				productSetting.Value = product;
 
-			StructuredLightUI structuredLightUI = m_structuredLightUI;
-			if (structuredLightUI != null)
-				structuredLightUI.SetStructuredLightScanner(m_sls);
+			if (m_structuredLightUI != null)
+				m_structuredLightUI.SetStructuredLightScanner(m_sls);
 		}
 
 		/// <summary>
@@ -1892,8 +1877,8 @@ namespace IXMELIX
 		#region state machines
 		/// <summary>
 		/// Every 100 ms: advances the three state machines, moves the progress bar and lets the
-		/// parts poll. Nothing runs before the parts exist (OnLoaded2), nor again while a tick is
-		/// still running (a message shown from a tick lets the timer fire meanwhile).
+		/// parts poll. Nothing runs before the parts exist (OnLoadedCreateUIParts), nor again while a
+		/// tick is still running (a message shown from a tick lets the timer fire meanwhile).
 		/// </summary>
 		private void OnDispatcherTimer(object sender, EventArgs e)
 		{
