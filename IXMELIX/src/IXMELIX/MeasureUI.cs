@@ -72,35 +72,35 @@ namespace IXMELIX
             m_settingReferenceMarkersSelected = null;
             m_syncTestObjectVisible = false;
             m_syncReferenceObjectVisible = false;
-            bool flag = false;
+            bool constructed = false;
             // The flag is set just before every normal exit, including the early return when the
             // scan list is missing. The finally block therefore disposes the base object only when
             // an exception escapes the handler wiring. That keeps a half-wired instance from
             // staying alive.
             try
             {
-                ListBox listBox = (ListBox)m_mainwnd.FindName("ReferenceMarkerList");
-                if (listBox != null)
+                ListBox referenceMarkerList = (ListBox)m_mainwnd.FindName("ReferenceMarkerList");
+                if (referenceMarkerList != null)
                 {
-                    listBox.SelectionChanged += new SelectionChangedEventHandler(ReferenceMarkerList_SelectionChanged);
+                    referenceMarkerList.SelectionChanged += new SelectionChangedEventHandler(ReferenceMarkerList_SelectionChanged);
                 }
 
-                //添加扫描列表选择项改变时触发的事件
-                ListBox listBox2 = (ListBox)m_mainwnd.FindName("ScanList");
-                if (listBox2 == null)
+                // a change of the scan list selection is handled as well
+                ListBox scanList = (ListBox)m_mainwnd.FindName("ScanList");
+                if (scanList == null)
                 {
                     // A missing scan list still counts as successful construction. The reference
                     // marker handler may already be attached at this point, and the object must
                     // not be disposed because of the missing list.
-                    flag = true;
+                    constructed = true;
                     return;
                 }
-                listBox2.SelectionChanged += new SelectionChangedEventHandler(ScanList_SelectionChanged);
-                flag = true;
+                scanList.SelectionChanged += new SelectionChangedEventHandler(ScanList_SelectionChanged);
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }
@@ -131,15 +131,13 @@ namespace IXMELIX
         protected override void InitResources()
         {
             base.InitResources();
-            XmlDataProvider xmlDataProvider = (XmlDataProvider)m_mainwnd.FindResource("MeasureDataDistancesAB");
-            m_xmlDistancesAB_Provider = xmlDataProvider;
+            m_xmlDistancesAB_Provider = (XmlDataProvider)m_mainwnd.FindResource("MeasureDataDistancesAB");
             // The root node of each data provider is emptied at startup, so the lists bound to it
             // begin with no distances or markers until the native side fills them.
-            xmlDataProvider.Document.FirstChild.RemoveAll();
+            m_xmlDistancesAB_Provider.Document.FirstChild.RemoveAll();
 
-            XmlDataProvider xmlDataProvider2 = (XmlDataProvider)m_mainwnd.FindResource("MeasureDataReferenceMarkers");
-            m_xmlReferenceMarkers_Provider = xmlDataProvider2;
-            xmlDataProvider2.Document.FirstChild.RemoveAll();
+            m_xmlReferenceMarkers_Provider = (XmlDataProvider)m_mainwnd.FindResource("MeasureDataReferenceMarkers");
+            m_xmlReferenceMarkers_Provider.Document.FirstChild.RemoveAll();
         }
 
         protected override void AddSettings(Settings settings)
@@ -953,7 +951,7 @@ namespace IXMELIX
                         '\'',
                         ']'
                 }));
-                // 重设一下meansure中的公差
+                // the measure object takes the comparison tolerance at once
                 surf.Measure.SetComparisonTolerance(m_measure, m_settingComparisonTolerance.Value);
             }
         }
@@ -1011,29 +1009,21 @@ namespace IXMELIX
                 // Each command binding pairs an Executed handler with its CanExecute check. The
                 // commands are looked up as window resources, and a missing key makes FindResource
                 // throw.
-                CommandBinding commandBinding = new CommandBinding((ICommand)(RoutedCommand)mainwnd.FindResource("Compare"), new ExecutedRoutedEventHandler(Compare), new CanExecuteRoutedEventHandler(CanCompare));
-                mainwnd.CommandBindings.Add(commandBinding);
+                mainwnd.CommandBindings.Add(new CommandBinding((RoutedCommand)mainwnd.FindResource("Compare"), new ExecutedRoutedEventHandler(Compare), new CanExecuteRoutedEventHandler(CanCompare)));
 
-                CommandBinding commandBinding2 = new CommandBinding((ICommand)(RoutedCommand)mainwnd.FindResource("SetComparisonObject"), new ExecutedRoutedEventHandler(SetComparisonObject), new CanExecuteRoutedEventHandler(CanSetComparisonObject));
-                mainwnd.CommandBindings.Add(commandBinding2);
+                mainwnd.CommandBindings.Add(new CommandBinding((RoutedCommand)mainwnd.FindResource("SetComparisonObject"), new ExecutedRoutedEventHandler(SetComparisonObject), new CanExecuteRoutedEventHandler(CanSetComparisonObject)));
 
-                CommandBinding commandBinding3 = new CommandBinding((ICommand)(RoutedCommand)mainwnd.FindResource("ClearComparisonObject"), new ExecutedRoutedEventHandler(ClearComparisonObject), new CanExecuteRoutedEventHandler(CanClearComparisonObject));
-                mainwnd.CommandBindings.Add(commandBinding3);
+                mainwnd.CommandBindings.Add(new CommandBinding((RoutedCommand)mainwnd.FindResource("ClearComparisonObject"), new ExecutedRoutedEventHandler(ClearComparisonObject), new CanExecuteRoutedEventHandler(CanClearComparisonObject)));
 
-                CommandBinding commandBinding4 = new CommandBinding((ICommand)(RoutedCommand)mainwnd.FindResource("AddReferenceMarker"), new ExecutedRoutedEventHandler(AddReferenceMarker), new CanExecuteRoutedEventHandler(CanAddReferenceMarker));
-                mainwnd.CommandBindings.Add(commandBinding4);
+                mainwnd.CommandBindings.Add(new CommandBinding((RoutedCommand)mainwnd.FindResource("AddReferenceMarker"), new ExecutedRoutedEventHandler(AddReferenceMarker), new CanExecuteRoutedEventHandler(CanAddReferenceMarker)));
 
-                CommandBinding commandBinding5 = new CommandBinding((ICommand)(RoutedCommand)mainwnd.FindResource("DeleteReferenceMarkers"), new ExecutedRoutedEventHandler(DeleteReferenceMarkers), new CanExecuteRoutedEventHandler(CanDeleteReferenceMarkers));
-                mainwnd.CommandBindings.Add(commandBinding5);
+                mainwnd.CommandBindings.Add(new CommandBinding((RoutedCommand)mainwnd.FindResource("DeleteReferenceMarkers"), new ExecutedRoutedEventHandler(DeleteReferenceMarkers), new CanExecuteRoutedEventHandler(CanDeleteReferenceMarkers)));
 
-                CommandBinding commandBinding6 = new CommandBinding((ICommand)(RoutedCommand)mainwnd.FindResource("UpdateReferenceMarkers"), new ExecutedRoutedEventHandler(UpdateReferenceMarkers), new CanExecuteRoutedEventHandler(CanUpdateReferenceMarkers));
-                mainwnd.CommandBindings.Add(commandBinding6);
+                mainwnd.CommandBindings.Add(new CommandBinding((RoutedCommand)mainwnd.FindResource("UpdateReferenceMarkers"), new ExecutedRoutedEventHandler(UpdateReferenceMarkers), new CanExecuteRoutedEventHandler(CanUpdateReferenceMarkers)));
 
-                CommandBinding commandBinding8 = new CommandBinding((ICommand)(RoutedCommand)mainwnd.FindResource("MeasureAddDistanceAB"), new ExecutedRoutedEventHandler(AddDistanceAB), new CanExecuteRoutedEventHandler(CanAddDistanceAB));
-                mainwnd.CommandBindings.Add(commandBinding8);
+                mainwnd.CommandBindings.Add(new CommandBinding((RoutedCommand)mainwnd.FindResource("MeasureAddDistanceAB"), new ExecutedRoutedEventHandler(AddDistanceAB), new CanExecuteRoutedEventHandler(CanAddDistanceAB)));
 
-                CommandBinding commandBinding9 = new CommandBinding((ICommand)(RoutedCommand)mainwnd.FindResource("MeasureDeleteDistancesAB"), new ExecutedRoutedEventHandler(DeleteDistancesAB), new CanExecuteRoutedEventHandler(CanDeleteDistancesAB));
-                mainwnd.CommandBindings.Add(commandBinding9);
+                mainwnd.CommandBindings.Add(new CommandBinding((RoutedCommand)mainwnd.FindResource("MeasureDeleteDistancesAB"), new ExecutedRoutedEventHandler(DeleteDistancesAB), new CanExecuteRoutedEventHandler(CanDeleteDistancesAB)));
             }
         }
 
@@ -1104,7 +1094,7 @@ namespace IXMELIX
                 // Every scan is hidden first, so that only the compared shape stays visible once
                 // the selection below is applied.
                 HideAllScans(sender, null);
-                int num = 0;
+                int shapeIndex = 0;
                 // The shape shown afterwards depends on the compare mode. In "ReferenceToScan"
                 // mode the reference object is shown. In every other mode the test object is
                 // shown.
@@ -1113,18 +1103,18 @@ namespace IXMELIX
                     // The stored reference and test indices are passed through GetShapeIndex
                     // before use, because ScanList_SetVisibility takes the index it returns rather
                     // than the stored one.
-                    num = ShapeFusion.GetShapeIndex((ShapeFusion*)m_measure, surf.Measure.GetReferenceIndex(m_measure));
+                    shapeIndex = ShapeFusion.GetShapeIndex((ShapeFusion*)m_measure, surf.Measure.GetReferenceIndex(m_measure));
                 }
                 else
                 {
-                    num = ShapeFusion.GetShapeIndex((ShapeFusion*)m_measure, surf.Measure.GetTestIndex(m_measure));
+                    shapeIndex = ShapeFusion.GetShapeIndex((ShapeFusion*)m_measure, surf.Measure.GetTestIndex(m_measure));
                 }
                 // e.Result is cast to string. The background work must therefore hand back a
                 // string or null; any other type throws here.
                 m_settingCompareResult.Value = (string)e.Result;
                 int[] selection = new int[]
                 {
-                    num
+                    shapeIndex
                 };
                 ScanList_SetVisibility(selection, true);
             }
@@ -1217,10 +1207,10 @@ namespace IXMELIX
                 // Every scan is hidden and only the reference shape is shown. This way the marker
                 // can only be placed on the reference object.
                 HideAllScans(sender, null);
-                int num = ShapeFusion.GetShapeIndex((ShapeFusion*)m_measure, surf.Measure.GetReferenceIndex(m_measure));
+                int shapeIndex = ShapeFusion.GetShapeIndex((ShapeFusion*)m_measure, surf.Measure.GetReferenceIndex(m_measure));
                 int[] selection = new int[]
                 {
-                    num
+                    shapeIndex
                 };
                 ScanList_SetVisibility(selection, true);
                 // The native call comes last, after the reference shape is the only visible one.
@@ -1300,12 +1290,10 @@ namespace IXMELIX
                 // The compare result belongs to the test object, so it is emptied together with
                 // the test name. The reference path does not touch it.
                 m_settingCompareResult.Value = "";
-                // The pointer is copied and checked before use, because the index reset must be
-                // skipped when no native measure object exists.
-                Measure* measure = m_measure;
-                if (measure != null)
+                // The index reset is skipped when no native measure object exists.
+                if (m_measure != null)
                 {
-                    surf.Measure.SetTestIndex(measure, -1);
+                    surf.Measure.SetTestIndex(m_measure, -1);
                 }
             }
         }
@@ -1325,10 +1313,9 @@ namespace IXMELIX
                 m_settingReferenceObjectName.Value = "";
                 m_settingReferenceObjectValid.Value = false;
                 m_settingReferenceObjectVisible.Value = false;
-                Measure* measure = m_measure;
-                if (measure != null)
+                if (m_measure != null)
                 {
-                    surf.Measure.SetReferenceIndex(measure, -1);
+                    surf.Measure.SetReferenceIndex(m_measure, -1);
                 }
             }
         }
