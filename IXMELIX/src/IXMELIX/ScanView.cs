@@ -162,8 +162,7 @@ namespace IXMELIX
         /// </summary>
         protected void SettingResultFilteringChanged(object sender, SettingChangedEventArgs e)
         {
-            bool isUsingBackground = true;
-            if (isUsingBackground != m_isCurrentScanBackground.Value ||
+            if (!m_isCurrentScanBackground.Value ||
                 e == null || e.title != "BackgroundRemovalEnabled")
             {
                 // Moves the stored counter away from the structured-light scan counter, so the
@@ -202,8 +201,7 @@ namespace IXMELIX
         /// </summary>
         protected void GrabberIsRunningChanged(object sender, SettingChangedEventArgs e)
         {
-            bool autoView = true;
-            if (autoView == m_settingAutoView.Value &&
+            if (m_settingAutoView.Value &&
                 bool.Parse(e.value))
             {
                 ShowLive(true);
@@ -219,13 +217,12 @@ namespace IXMELIX
         /// </summary>
         protected void ScanStartStop(object sender, SettingChangedEventArgs e)
         {
-            bool autoView = true;
-            if (autoView == m_settingAutoView.Value)
+            if (m_settingAutoView.Value)
             {
                 if (m_settingIsCurrentlyScanning.Value)
                 {
                     // Writes IsActive only when it is not already true.
-                    if (m_settingIsActive.Value != autoView)
+                    if (!m_settingIsActive.Value)
                     {
                         m_settingIsActive.Value = true;
                     }
@@ -257,8 +254,7 @@ namespace IXMELIX
         protected void TextureAvailableChanged(object sender, SettingChangedEventArgs e)
         {
             // Throws if the text is not a boolean.
-            bool textureAvailable = bool.Parse(e.value);
-            m_settingShowTextures.Value = textureAvailable;
+            m_settingShowTextures.Value = bool.Parse(e.value);
         }
 
         protected void WhiteBalanceChanged(object sender, SettingChangedEventArgs e)

@@ -64,8 +64,7 @@ namespace IXMELIX
 
 
 			m_timer          = new DispatcherTimer();
-			var interval     = new TimeSpan(0, 0, 0, 0, 100);
-			m_timer.Interval = interval;
+			m_timer.Interval = new TimeSpan(0, 0, 0, 0, 100);
 			m_timer.Tick    += this.OnTimer;
 
 			m_pauseTimer      = new DispatcherTimer();
@@ -74,7 +73,6 @@ namespace IXMELIX
 
 		protected void OnTimer(Object source, EventArgs e)
 		{
-			bool ContinuousLoop = true;
 			// Does nothing until a script was started; while a pause runs the main timer is
 			// stopped anyway.
 			if(!m_settingIsActive.Value || m_commands==null || m_pauseTimer.IsEnabled)
@@ -101,7 +99,7 @@ namespace IXMELIX
 
 			if(m_iNextCommand<m_commands.Length)
 				ExecuteOneCommand() ;
-			else if( ContinuousLoop == m_settingLoop.Value)
+			else if(m_settingLoop.Value)
 			{
 				Console.WriteLine("Scripter: Done; restarting loop.");
 				m_iNextCommand = 0;
@@ -159,8 +157,7 @@ namespace IXMELIX
 				int millis = (int) (pause * 1000);
 				Console.WriteLine("Scripter: Waiting for {0} ms...", millis);
 				m_timer.Stop();
-				var interval = new TimeSpan(0, 0, 0, 0, millis);
-				m_pauseTimer.Interval = interval;
+				m_pauseTimer.Interval = new TimeSpan(0, 0, 0, 0, millis);
 				m_pauseTimer.Start();
 			}
 			else if(command[0]=='w')
@@ -219,10 +216,7 @@ namespace IXMELIX
 
 		protected void SettingIsActiveChanged(object sender, SettingChangedEventArgs e)
 		{
-			var val = m_settingIsActive.Value ;
-			const bool TRU = true ;
-
-			if(TRU==val)
+			if(m_settingIsActive.Value)
 			{
 				// Every activation starts the script again from its first command with no repeat
 				// or wait pending.
@@ -275,9 +269,7 @@ namespace IXMELIX
 
 		protected void Cancel(object sender, ExecutedRoutedEventArgs e)
 		{
-			var val = m_settingIsActive.Value ;
-			const bool TRU = true ;
-			if(TRU==val)
+			if(m_settingIsActive.Value)
 			{
 				m_settingIsActive.Value = false;
 				Console.WriteLine("Scripter: Cancelled.");

@@ -373,7 +373,7 @@ namespace IXMELIX
 			// the binding set up in the constructor.
 			scan.SLScan* slScan = nonGCObjects->m_scan;
 			NodeSetting patternCount = m_settings.GetNodeSetting("/Settings/StructuredLight/*[@title='PatternCount']");
-			patternCount.Value = (int)slScan->getPatternCount();
+			patternCount.Value = slScan->getPatternCount();
 			CapturePatternSequence();
 		}
 
@@ -490,12 +490,11 @@ namespace IXMELIX
 		// interface to progress manager status text
 		protected void SetStatusText(string newText)
 		{
-			Window wnd = m_mainwnd as Window;
-			if (wnd != null) {
+			if (m_mainwnd != null) {
 				// When called off the UI thread, the call is queued onto the window's dispatcher
 				// and runs again there. The caller does not wait, and the text is localized on the
 				// UI thread.
-				if (!(wnd.Dispatcher.CheckAccess())) {
+				if (!m_mainwnd.Dispatcher.CheckAccess()) {
 					m_mainwnd.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
 						new StructuredLightUI_SetStatusText_Delegate(SetStatusText),
 						newText);

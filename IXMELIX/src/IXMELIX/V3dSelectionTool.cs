@@ -66,8 +66,8 @@ namespace IXMELIX
         protected static void OnIsEnabledChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e) {
             V3dSelectionTool owner = (V3dSelectionTool)obj;
             V3dView v3d_view = owner.m_v3dView;
-            bool IsEnabled = (bool)e.NewValue;
-            if (IsEnabled)
+            bool isEnabled = (bool)e.NewValue;
+            if (isEnabled)
             {
                 v3d_view.MouseDown += owner.MouseDown;
                 v3d_view.MouseUp += owner.MouseUp;
