@@ -21,7 +21,21 @@ namespace GUI
         /// </summary>
         public uint MESSAGE_COUT_WATCHER = 79768u;
 
-        private unsafe CoutWatcher* m_coutWatcher; [MarshalAs(UnmanagedType.U1)] private bool m_isOperationInProgress; private System.Windows.Controls.ProgressBar m_progressBar; private System.Windows.Controls.Button m_cancelButton; private System.Windows.Window m_mainWindow; private System.Windows.UIElement[] m_uiElementsToDisable; private WpfProgressManager.SetProgressDelegate m_progressDelegate; [MarshalAs(UnmanagedType.U1)] private bool m_cancellationPending; [MarshalAs(UnmanagedType.U1)] private bool m_stopSessionPending; private int m_result; private int m_curProgressBlock; [MarshalAs(UnmanagedType.U1)] private bool m_sessionMode; private double m_curSessionProgress; private double m_progressPerMagicChar; 
+        private unsafe CoutWatcher* m_coutWatcher;
+        [MarshalAs(UnmanagedType.U1)] private bool m_isOperationInProgress;
+        private System.Windows.Controls.ProgressBar m_progressBar;
+        private System.Windows.Controls.Button m_cancelButton;
+        private System.Windows.Window m_mainWindow;
+        private System.Windows.UIElement[] m_uiElementsToDisable;
+        private WpfProgressManager.SetProgressDelegate m_progressDelegate;
+        [MarshalAs(UnmanagedType.U1)] private bool m_cancellationPending;
+        [MarshalAs(UnmanagedType.U1)] private bool m_stopSessionPending;
+        private int m_result;
+        private int m_curProgressBlock;
+        [MarshalAs(UnmanagedType.U1)] private bool m_sessionMode;
+        private double m_curSessionProgress;
+        private double m_progressPerMagicChar;
+
         public unsafe WpfProgressManager(System.Windows.Controls.ProgressBar progressBar, System.Windows.Controls.Button cancelButton, System.Windows.Window mainWindow, System.Windows.UIElement[] uiElementsToDisable)
         {
             m_coutWatcher = null;
@@ -79,8 +93,7 @@ namespace GUI
             if ((m_cancelButton != null))
             {
                 m_cancelButton.IsEnabled = true;
-                System.Windows.Visibility visibility = ((showCancelButton == false) ? Visibility.Collapsed : Visibility.Visible);
-                m_cancelButton.Visibility = visibility;
+                m_cancelButton.Visibility = ((showCancelButton == false) ? Visibility.Collapsed : Visibility.Visible);
                 m_cancelButton.Click += new RoutedEventHandler(CancelButtonClicked);
             }
             m_cancellationPending = false;
@@ -224,8 +237,7 @@ namespace GUI
             if ((m_cancelButton != null))
             {
                 m_cancelButton.IsEnabled = true;
-                System.Windows.Visibility visibility = ((showCancelButton == false) ? Visibility.Collapsed : Visibility.Visible);
-                m_cancelButton.Visibility = visibility;
+                m_cancelButton.Visibility = ((showCancelButton == false) ? Visibility.Collapsed : Visibility.Visible);
                 // In a session StartSession has already subscribed the handler, so it is removed
                 // first to keep a single one.
                 m_cancelButton.Click -= new RoutedEventHandler(CancelButtonClicked);
@@ -236,8 +248,7 @@ namespace GUI
             if ((m_mainWindow != null))
             {
                 // The hook lets WndProc receive the watcher's messages on the UI thread.
-                HwndSourceHook OnHandle = WndProc;
-                ((HwndSource)HwndSource.FromVisual(m_mainWindow)).AddHook(OnHandle);
+                ((HwndSource)HwndSource.FromVisual(m_mainWindow)).AddHook(WndProc);
                 m_mainWindow.Cursor = ((m_cancelButton != null) && showCancelButton ? Cursors.AppStarting : Cursors.Wait);
             }
             // The watcher is created once and reused by every later operation.
@@ -257,14 +268,14 @@ namespace GUI
                 {
                     if (!constructed)
                     {
-                        NativeMethods.OperatorDelete((void*)memory, 128ul);
+                        NativeMethods.OperatorDelete(memory, 128ul);
                     }
                 }
                 m_coutWatcher = watcher;
             }
             // The watcher posts its messages to this window handle, and the hook above reads them.
-            HWND__* z = (HWND__*)(new WindowInteropHelper(m_mainWindow).Handle.ToPointer());
-            NativeMethods.CoutWatcherStart(m_coutWatcher, magicChar, z, MESSAGE_COUT_WATCHER);
+            HWND__* hwnd = (HWND__*)new WindowInteropHelper(m_mainWindow).Handle.ToPointer();
+            NativeMethods.CoutWatcherStart(m_coutWatcher, magicChar, hwnd, MESSAGE_COUT_WATCHER);
             System.ComponentModel.BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += doWork;
             // Handlers run in subscription order, so the watcher is stopped and the hook removed
@@ -290,8 +301,7 @@ namespace GUI
             }
             if ((m_mainWindow != null))
             {
-                HwndSourceHook OnHandle = WndProc;
-                ((HwndSource)HwndSource.FromVisual(m_mainWindow)).RemoveHook(OnHandle);
+                ((HwndSource)HwndSource.FromVisual(m_mainWindow)).RemoveHook(WndProc);
             }
             // In session mode the controls stay disabled and the cancel button stays wired for the
             // next operation. StopSession restores them.
@@ -357,7 +367,7 @@ namespace GUI
             if ((m_coutWatcher != null))
             {
                 NativeMethods.CoutWatcherStop(m_coutWatcher);
-                NativeMethods.OperatorDelete((void*)m_coutWatcher, 128ul);
+                NativeMethods.OperatorDelete(m_coutWatcher, 128ul);
                 m_coutWatcher = null;
             }
         } 
@@ -377,9 +387,9 @@ namespace GUI
         /// <summary>
         /// Passing false releases nothing.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 ReleaseResources();
             }
