@@ -58,16 +58,16 @@ class VersionUpdate : IDisposable
         if (this.versionStatus != VersionStatus.UpdatePending)
             return false;
 
-        string currentExePath = Path.GetTempPath() + destinationFilename;
-        Console.WriteLine("  Downloading {0}...", currentExePath);
+        string installerPath = Path.GetTempPath() + destinationFilename;
+        Console.WriteLine("  Downloading {0}...", installerPath);
         var client = new WebClient();
         client.DownloadProgressChanged += DownloadProgressChanged;
         client.DownloadFileCompleted += DownloadCompleted;
-        client.DownloadFileAsync(new Uri(downloadURL), currentExePath);
+        client.DownloadFileAsync(new Uri(downloadURL), installerPath);
 
         string xamlDialog = "<TextBlock Margin='24' Width='300' TextWrapping='Wrap'>"+
                             "  Downloading <LineBreak/>" +
-                            currentExePath +
+                            installerPath +
                             "...<LineBreak/><LineBreak/>" +
                             "  <ProgressBar Name='myProgressBar' Minimum='0' Maximum='100' Width='300' Height='30'/>" +
                             "  <LineBreak/><LineBreak/>" +
@@ -79,17 +79,17 @@ class VersionUpdate : IDisposable
         {
             try
             {
-                Console.WriteLine("Executing " + currentExePath);
-                string optimized = "/SP- /NOICONS /AUTOUPDATE /LANG=" + language.Name.Remove(2);
+                Console.WriteLine("Executing " + installerPath);
+                string installerArguments = "/SP- /NOICONS /AUTOUPDATE /LANG=" + language.Name.Remove(2);
                 if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "nohwdrivers.flag"))
-                    optimized += " /NOHWDRIVERS";
+                    installerArguments += " /NOHWDRIVERS";
 
-                var process = System.Diagnostics.Process.Start(currentExePath, optimized);
+                var process = System.Diagnostics.Process.Start(installerPath, installerArguments);
                 if (process != null)
                     return true;
                 else
-                    Console.WriteLine("  Error:'{0}' could not be started.", currentExePath);
-                notification.SetArgument(currentExePath, 0);
+                    Console.WriteLine("  Error:'{0}' could not be started.", installerPath);
+                notification.SetArgument(installerPath, 0);
                 notification.Show("_l10n_Error_Update_Start_n01l_", "_l10n_Title_UpdateStatus_n01l_", IXMELIX.Notification.Type.Error);
                 return false;
             }

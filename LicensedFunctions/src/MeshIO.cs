@@ -144,15 +144,6 @@ namespace LicensedFunctions
       if (!LicensedFunctions.LicenseInfo.CheckRegId(regId))
         return;
 
-      if (n != null)
-      {
-        _ = n.Length;
-      }
-      if (vt != null)
-      {
-        _ = vt.Length;
-      }
-
 			CultureInfo ic = CultureInfo.InvariantCulture;
 
 			// Write the header
@@ -203,11 +194,6 @@ namespace LicensedFunctions
       BinaryWriter bw = new BinaryWriter(s);
 			
 			bool writeNormals = (n != null) && (n.Length > 0);
-
-      if (vt != null)
-      {
-        _ = vt.Length;
-      }
 
 			// Header
 			string h;
